@@ -1,0 +1,29 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace BRARIBEX.Speech.Tests
+{
+    /// <summary>Speech for the tests, made at run time: espeak-ng, resampled by sox to 16 kHz 16-bit mono PCM.</summary>
+    public static class TestAudio
+    {
+        public static byte[] Speak(string text, string voice = "en-us")
+        {
+            var psi = new ProcessStartInfo("bash")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            psi.ArgumentList.Add("-c");
+            psi.ArgumentList.Add("espeak-ng -v \"$0\" -s 150 --stdout \"$1\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw -");
+            psi.ArgumentList.Add(voice);
+            psi.ArgumentList.Add(text);
+            using var process = Process.Start(psi);
+            using var pcm = new MemoryStream();
+            process.StandardOutput.BaseStream.CopyTo(pcm);
+            process.WaitForExit();
+            return pcm.ToArray();
+        }
+
+        public static byte[] Silence(double seconds) => new byte[(int)(seconds * 16000) * 2];
+    }
+}
