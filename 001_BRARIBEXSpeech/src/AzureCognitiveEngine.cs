@@ -1,6 +1,5 @@
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
-using Microsoft.CognitiveServices.Speech.Transcription;
 using Microsoft.CognitiveServices.Speech.Translation;
 using Newtonsoft.Json;
 using System;

@@ -11,11 +11,9 @@ using AOT;
 
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
-using Microsoft.CognitiveServices.Speech.Transcription;
 
 using Newtonsoft.Json;
 using WebRtcVadSharp;
-using TranxVertical;
 
 namespace BRARIBEX.Speech
 {
@@ -1218,12 +1216,12 @@ namespace BRARIBEX.Speech
         public VadOperatingMode getVadConfigOperationMode()
         {
 
-            return vad.OperatingMode;
+            return (VadOperatingMode)vad.OperatingMode;
         }
 
         public void setVadConfigOperationMode(VadOperatingMode vadOperatingMode)
         {
-            vad.OperatingMode = vadOperatingMode;
+            vad.OperatingMode = (OperatingMode)vadOperatingMode;
 
             UnityLog.LogDebug(string.Format("setVadConfigOperationMode - vadOperatingMode = {0}, vad.OperatingMode = {1}",
                 vadOperatingMode, vad.OperatingMode));
@@ -1231,12 +1229,12 @@ namespace BRARIBEX.Speech
 
         public VadSampleRate getVadConfigSampleRate()
         {
-            return vad.SampleRate;
+            return (VadSampleRate)vad.SampleRate;
         }
 
         public void setVadConfigSampleRate(VadSampleRate vadSampleRate)
         {
-            vad.SampleRate = vadSampleRate;
+            vad.SampleRate = (SampleRate)vadSampleRate;
             UnityLog.LogDebug(string.Format("setVadConfigSampleRate - vadSampleRate = {0}, vad.SampleRate = {1}",
                 vadSampleRate, vad.SampleRate));
             caculateVadMaxCount();
@@ -1244,12 +1242,12 @@ namespace BRARIBEX.Speech
 
         public VadFrameLength getVadConfigFrameLength()
         {
-            return vad.FrameLength;
+            return (VadFrameLength)vad.FrameLength;
         }
 
         public void setVadConfigFrameLength(VadFrameLength vadFrameLength)
         {
-            vad.FrameLength = vadFrameLength;
+            vad.FrameLength = (FrameLength)vadFrameLength;
             UnityLog.LogDebug(string.Format("setVadConfigFrameLength - vadFrameLength = {0}, vad.FrameLength = {1}",
                 vadFrameLength, vad.FrameLength));
             caculateVadMaxCount();

@@ -324,6 +324,7 @@ namespace BRARIBEX.Speech
             speechConfiguration.setTranslationSourceLanguage(sourceSTTLocale);
             UnityLog.LogDebug(TAG + ": STT_initialize setTranslationTargetLanguage " + targetSTTLocale);
             speechConfiguration.setTranslationTargetLanguage(targetSTTLocale);
+            speechConfiguration.setTranslationTargetLanguages(new string[] { targetSTTLocale });
             speechConfiguration.setSpeechMode(SpeechConfiguration.SpeechMode.TRANSLATION);
             speechConfiguration.setSpeechProvider(SpeechConfiguration.SpeechProvider.MICROSOFT_AZURE);
             speechConfiguration.setMicrophoneSource("pushStream");

@@ -14,10 +14,9 @@ namespace BRARIBEX.Speech
 
         public override int Read(byte[] dataBuffer, uint size)
         {
-            // The byte count from the wrapped stream is discarded and 0 is returned. The Speech
-            // SDK treats 0 from Read as the end of the stream.
-            audioStream.Read(dataBuffer, size);
-            return 0;
+            // The byte count from the wrapped stream goes back to the Speech SDK, which treats 0
+            // from Read as the end of the stream.
+            return audioStream.Read(dataBuffer, size);
         }
 
         public override void Close()
