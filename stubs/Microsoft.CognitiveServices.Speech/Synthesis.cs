@@ -219,6 +219,7 @@ namespace Microsoft.CognitiveServices.Speech
         public SpeechSynthesizer(SpeechConfig speechConfig, AudioConfig audioConfig)
         {
             voice = VoiceOf(speechConfig.SpeechSynthesisVoiceName);
+            AuthorizationToken = speechConfig.AuthorizationToken;
         }
 
         public string AuthorizationToken { get; set; }
