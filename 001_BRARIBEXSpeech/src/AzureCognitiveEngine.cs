@@ -197,6 +197,11 @@ namespace BRARIBEX.Speech
                         {
                             //set translation config
                             mSpeechTranslationConfig = SpeechTranslationConfig.FromSubscription(SubscriptionKey, ServiceRegion);
+                            //set translation target language
+                            foreach (var lang in speechConfiguration.getTranslationTargetLanguages())
+                            {
+                                mSpeechTranslationConfig.AddTargetLanguage(lang);
+                            }
                             //set source language
                             mAutoDetectSourceLanguageConfig = AutoDetectSourceLanguageConfig.FromLanguages(speechConfiguration.getTranslationSourceLanguages());
 

@@ -1,0 +1,2 @@
+// The part's example: each piece prints what its listener gets.
+RecognitionExample.Run();
