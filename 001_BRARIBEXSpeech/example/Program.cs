@@ -1,2 +1,3 @@
 // The part's example: each piece prints what its listener gets.
 RecognitionExample.Run();
+SynthesisExample.Run();
