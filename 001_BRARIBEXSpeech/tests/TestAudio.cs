@@ -25,5 +25,24 @@ namespace BRARIBEX.Speech.Tests
         }
 
         public static byte[] Silence(double seconds) => new byte[(int)(seconds * 16000) * 2];
+
+        /// <summary>Writes 16 kHz 16-bit mono PCM as a WAV file.</summary>
+        public static void SaveWav(string path, byte[] pcm)
+        {
+            using var writer = new BinaryWriter(File.Create(path));
+            writer.Write("RIFF".ToCharArray());
+            writer.Write(36 + pcm.Length);
+            writer.Write("WAVEfmt ".ToCharArray());
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)1);
+            writer.Write(16000);
+            writer.Write(32000);
+            writer.Write((short)2);
+            writer.Write((short)16);
+            writer.Write("data".ToCharArray());
+            writer.Write(pcm.Length);
+            writer.Write(pcm);
+        }
     }
 }
