@@ -1,5 +1,5 @@
-// Stand-in for Unity's AudioSource: the speech part only holds a reference to one.
+// Stand-in for Unity's AudioSource: a component the speech part only holds a reference to.
 namespace UnityEngine
 {
-    public class AudioSource { }
+    public class AudioSource : Behaviour { }
 }
