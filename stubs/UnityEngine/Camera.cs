@@ -30,13 +30,6 @@ namespace UnityEngine
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) =>
             CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
 
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera, planes);
-            return planes;
-        }
-
         public static void CalculateFrustumPlanes(Matrix4x4 worldToProjection, Plane[] planes)
         {
             // A point is inside when -w <= x, y, z <= w in clip space; each bound is a plane on row 3 +/- row i.

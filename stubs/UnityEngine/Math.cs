@@ -17,13 +17,11 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 
     public struct Vector2
@@ -66,7 +64,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -207,8 +204,6 @@ namespace UnityEngine
         /// <summary>The inverse; like Unity, a matrix that has none gives the zero matrix.</summary>
         public Matrix4x4 inverse => N.Matrix4x4.Invert(ToNumerics(), out var inv) ? FromNumerics(inv) : zero;
 
-        public Matrix4x4 transpose => FromNumerics(N.Matrix4x4.Transpose(ToNumerics()));
-
         public Vector3 MultiplyPoint(Vector3 p)
         {
             float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
@@ -326,7 +321,6 @@ namespace UnityEngine
 
         /// <summary>Grows the size by amount (half of it on each side).</summary>
         public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-        public void Expand(float amount) => Expand(new Vector3(amount, amount, amount));
 
         public bool Contains(Vector3 p)
         {
@@ -342,9 +336,6 @@ namespace UnityEngine
     {
         public Vector3 normal;
         public float distance;
-
-        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
-        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
 
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
     }

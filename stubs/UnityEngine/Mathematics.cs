@@ -17,9 +17,7 @@ namespace Unity.Mathematics
 
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
 
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);

@@ -63,16 +63,9 @@ namespace UnityEngine
             lock (s_All) s_All.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components)
-                AddComponent(type);
-        }
-
         public Transform transform => (Transform)m_Components[0];
         public int layer { get; set; }
         public GameObject gameObject => this;
-        public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !m_Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_Active = value;
 

@@ -37,7 +37,6 @@ namespace UnityEngine
         }
 
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
 
         /// <summary>Set by Physics.BakeMesh.</summary>
@@ -93,7 +92,6 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; enableInstancing = source.enableInstancing; name = source.name; }
 
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
@@ -103,7 +101,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -111,7 +108,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         /// <summary>The world-space box around the mesh of the object's MeshFilter.</summary>
         public Bounds bounds
