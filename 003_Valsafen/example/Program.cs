@@ -1,5 +1,8 @@
 // The host's part for ScenePreview: a container, the sample model at quality level 1, a few frames of the
 // engine stand-in's player loop, and the draw calls the stand-in recorded in the last frame.
+// Then the host's part for the occlusion culling: a camera, a game object with StreamControllerImplementation
+// on the sample model, a few hundred frames, each part shown or hidden; the camera moves behind the shed, and
+// after more frames the parts are printed again.
 using System;
 using System.IO;
 using System.Linq;
@@ -26,7 +29,33 @@ foreach (var call in Graphics.DrawCalls)
 Console.WriteLine($"Materials held: {GlobalMaterialCount.Count}");
 preview.Dispose();
 Console.WriteLine($"After Dispose: {GlobalMaterialCount.Count} materials held, meshes released: {Graphics.DrawCalls.All(c => c.mesh == null)}");
-return loaded ? 0 : 1;
+UnityEngine.Object.Destroy(container);
+
+var camera = new GameObject("Camera").AddComponent<Camera>();
+camera.transform.position = new Vector3(0f, 2f, 0f);
+var streamed = new GameObject("Streamed model");
+var controller = streamed.AddComponent<StreamControllerImplementation>();
+controller.url = url;
+controller.hashCode = "sample";
+controller.viewerCamera = camera;
+bool streamedIn = PlayerLoop.RunFramesUntil(() => controller.IsLoaded, 600);
+PlayerLoop.RunFramesUntil(() => false, 300);
+PrintParts("Camera at (0, 2, 0) looking +Z, the shed behind the wall");
+camera.transform.position = new Vector3(0f, 2f, 40f);
+camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+PlayerLoop.RunFramesUntil(() => false, 60);
+PrintParts("Camera at (0, 2, 40) looking -Z, the shed in front");
+UnityEngine.Object.Destroy(streamed);
+return loaded && streamedIn ? 0 : 1;
+
+void PrintParts(string title)
+{
+    Console.WriteLine($"Frame {Time.frameCount}: {title}");
+    foreach (var part in streamed.GetComponentsInChildren<MeshRenderer>())
+    {
+        Console.WriteLine($"  {part.gameObject.name,-6} {(part.enabled ? "shown " : "hidden")}  renderer {(part.enabled ? "on " : "off")}  shadows {part.shadowCastingMode}");
+    }
+}
 
 /// <summary>Draws the preview every frame, as a host script would.</summary>
 class PreviewHost : MonoBehaviour
