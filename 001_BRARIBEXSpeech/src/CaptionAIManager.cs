@@ -226,11 +226,6 @@ namespace BRARIBEX.Speech
             {
                 vadConfig = null;
             }
-
-            if (speechConfiguration != null)
-            {
-                speechConfiguration = null;
-            }
         }
 
         #endregion

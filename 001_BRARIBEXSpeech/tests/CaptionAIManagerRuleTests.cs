@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Xunit;
+
+namespace BRARIBEX.Speech.Tests
+{
+    [Collection("CaptionAIManager")]
+    public class CaptionAIManagerRuleTests
+    {
+        // The hub stand-in reads its settings from the process environment, which .NET does not change.
+        [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc.so.6")] static extern int unsetenv(string name);
+
+        [Fact]
+        public void Init_returns_the_connect_error_code_and_the_token_error_code()
+        {
+            using (var client = new Client(url: "caption-hub.local"))
+            {
+                Assert.Equal(400, client.InitResult);
+                Assert.Equal("onConnectError: onConnectError: malformed server url: caption-hub.local", Client.Next(client.Errors, 1));
+            }
+            using (var client = new Client(token: ""))
+                Assert.Equal(401, client.InitResult);
+
+            setenv("CAPTION_HUB_TOKEN_KEY", "", 1);
+            try
+            {
+                using (var client = new Client(cloudSS: "disable"))
+                    Assert.Equal(-2011, client.InitResult);
+                using (var client = new Client(cloudSS: "enable"))
+                    Assert.Equal(0, client.InitResult);
+            }
+            finally
+            {
+                unsetenv("CAPTION_HUB_TOKEN_KEY");
+            }
+        }
+
+        [Fact]
+        public void StartMeeting_and_stopMeeting_reject_bad_input_with_2012()
+        {
+            using var client = new Client();
+            client.Open("room-m");
+            var users = new List<string> { "u1" };
+            var empty = new List<string> { "" };
+            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { meetingLanguage = "en-US" }));
+            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { userList = users, meetingLanguage = "en" }));
+            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { userList = empty, meetingLanguage = "en-US" }));
+            Assert.Equal(-2012, client.Manager.stopMeeting(new MeetingConfig()));
+            Assert.Equal(-2012, client.Manager.stopMeeting(new MeetingConfig { userList = empty }));
+            Assert.Empty(client.Meetings);
+
+            // no language: a meeting in several languages; an offset out of range is set to 0
+            Assert.Equal(0, client.Manager.startMeeting(new MeetingConfig { userList = users, timezoneOffset = 20 }));
+            Assert.Equal("STARTED INTENDED  False", Client.Next(client.Meetings, 1));
+        }
+
+        [Theory]
+        [InlineData("enable")]
+        [InlineData("disable")]
+        public void A_single_language_meeting_switches_to_transcription_and_back(string cloudSS)
+        {
+            using var client = new Client(cloudSS);
+            client.Open("room-s-" + cloudSS);
+            using var peer = new Peer("room-s-" + cloudSS);
+            // a caption without translations passes the locale filter only in transcription mode
+            bool passes()
+            {
+                peer.Say("hallo", "");
+                return Client.Next(client.Captions, 0) != null;
+            }
+            bool eventually(bool value)
+            {
+                for (int i = 0; i < 100 && passes() != value; i++)
+                    Thread.Sleep(100);
+                return passes() == value;
+            }
+            var meeting = new MeetingConfig { userList = new List<string> { "u1", "u2" }, meetingLanguage = "en-US" };
+
+            Assert.False(passes());
+            Assert.Equal(0, client.Manager.startMeeting(meeting));
+            Assert.True(eventually(true));
+            Assert.Equal(0, client.Manager.stopMeeting(meeting));
+            Assert.True(eventually(false));
+        }
+
+        [Fact]
+        public void OnError_restarts_STT_five_times_then_reports_the_error()
+        {
+            using var peer = new Peer("room-e", "es");
+            using var client = new Client(cloudSS: "disable");
+            client.Manager.setSourceLanguage("en-US");
+            client.Manager.setupMicrophone(MicStatus.UNMUTE);
+            client.Manager.joinRoom("room-e");
+            Assert.Equal(SttStatus.START, Client.Next(client.Stt, 5));
+            // the recognizer's listener, as the Speech SDK reports cancellations to it
+            var type = typeof(CaptionAIManager).GetNestedType("speechEventHandler", BindingFlags.NonPublic);
+            var sdk = (IEventHandler)Activator.CreateInstance(type, client.Manager);
+
+            sdk.onError("{\"Reason\":\"CancelledByUser\",\"Code\":\"NoError\",\"ErrorDetails\":\"\"}");
+            Assert.Empty(client.Stt);
+            const string error = "{\"Reason\":\"Error\",\"Code\":\"ConnectionFailure\",\"ErrorDetails\":\"lost\"}";
+            for (int i = 0; i < 5; i++)
+            {
+                sdk.onError(error);
+                Assert.Equal(SttStatus.START, Client.Next(client.Stt, 1));
+            }
+            Assert.Empty(client.Errors);
+            sdk.onError(error);
+            Assert.Empty(client.Stt);
+            Assert.Equal("Speech SDK error: " + error, Client.Next(client.Errors, 1));
+        }
+    }
+}
