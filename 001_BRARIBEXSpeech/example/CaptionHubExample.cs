@@ -33,15 +33,17 @@ public static class CaptionHubExample
             manager.setupMicrophone(MicStatus.UNMUTE);
             manager.enableCaption("en", (name, c) =>
             {
-                Console.WriteLine($"caption: {c.userName}: \"{c.text}\" | " + string.Join(", ", c.translation.Select(kv => $"{kv.Key}=\"{kv.Value}\"")));
-                caption.Set();
+                Console.WriteLine((c.isCompleted ? "final:   " : "partial: ") + $"{c.userName}: \"{c.text}\" | "
+                    + string.Join(", ", c.translation.Select(kv => $"{kv.Key}=\"{kv.Value}\"")));
+                if (c.isCompleted)
+                    caption.Set();
             });
             // 100 ms at a time, then the 7 s of silence the VAD waits for before speech ends
             var audio = speech.Concat(new byte[8 * 32000]).ToArray();
             for (int i = 0; i < audio.Length; i += 3200)
                 manager.writeAudioData(audio.Skip(i).Take(3200).ToArray());
             if (!caption.Wait(TimeSpan.FromSeconds(60)))
-                Console.WriteLine("no caption");
+                Console.WriteLine("no final caption");
             manager.leaveRoom();
             manager.deInit();
         }
