@@ -5,10 +5,10 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
+        public float fieldOfView { get; } = 60f;
+        public float aspect { get; } = 16f / 9f;
+        public float nearClipPlane { get; } = 0.3f;
+        public float farClipPlane { get; } = 1000f;
 
         public Matrix4x4 worldToCameraMatrix =>
             Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
@@ -27,11 +27,9 @@ namespace UnityEngine
     public static class GeometryUtility
     {
         /// <summary>Fills planes with left, right, bottom, top, near, far; their normals point into the frustum.</summary>
-        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) =>
-            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-
-        public static void CalculateFrustumPlanes(Matrix4x4 worldToProjection, Plane[] planes)
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
+            Matrix4x4 worldToProjection = camera.projectionMatrix * camera.worldToCameraMatrix;
             // A point is inside when -w <= x, y, z <= w in clip space; each bound is a plane on row 3 +/- row i.
             for (int i = 0; i < 6; i++)
             {

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp, Persistent }
 
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+    public enum NativeArrayOptions { ClearMemory }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
     public sealed class ReadOnlyAttribute : Attribute { }
@@ -36,8 +36,6 @@ namespace Unity.Collections
         }
 
         private T[] Buffer => m_Buffer ?? throw new ObjectDisposedException("The NativeArray has been disposed or was never created.");
-
-        public T[] ToArray() => (T[])Buffer.Clone();
 
         public void Dispose()
         {

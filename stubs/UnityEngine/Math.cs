@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -32,7 +31,6 @@ namespace UnityEngine
 
         public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
         public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -40,7 +38,6 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
@@ -69,7 +66,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
         // Like Unity, vectors closer than 1e-5 count as equal.
@@ -110,25 +106,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        /// <summary>The rotation whose +Z looks along forward with +Y as near to upwards as it can be.</summary>
-        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
-        {
-            Vector3 f = forward.normalized;
-            Vector3 r = Vector3.Cross(upwards, f).normalized;
-            if (r.sqrMagnitude < 1e-10f)
-                r = Vector3.Cross(Math.Abs(f.y) < 0.9f ? Vector3.up : Vector3.right, f).normalized;
-            Vector3 u = Vector3.Cross(f, r);
-            var m = Matrix4x4.identity;
-            m.m00 = r.x; m.m10 = r.y; m.m20 = r.z;
-            m.m01 = u.x; m.m11 = u.y; m.m21 = u.z;
-            m.m02 = f.x; m.m12 = f.y; m.m22 = f.z;
-            return m.rotation;
-        }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -137,14 +114,11 @@ namespace UnityEngine
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
 
-        public static Vector3 operator *(Quaternion q, Vector3 v) => Matrix4x4.Rotate(q).MultiplyVector(v);
-
         // Like Unity, rotations that are nearly the same count as equal.
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public override bool Equals(object obj) => obj is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
         public override int GetHashCode() => (x, y, z, w).GetHashCode();
-        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
     }
 
     /// <summary>
@@ -170,17 +144,6 @@ namespace UnityEngine
                     case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
                     case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
                     case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
-                    default: throw new IndexOutOfRangeException();
-                }
-            }
-            set
-            {
-                switch (row + column * 4)
-                {
-                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
-                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
-                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
                     default: throw new IndexOutOfRangeException();
                 }
             }
@@ -215,44 +178,7 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        /// <summary>The rotation part of a matrix without shear.</summary>
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c0 = new Vector3(m00, m10, m20).normalized, c1 = new Vector3(m01, m11, m21).normalized, c2 = new Vector3(m02, m12, m22).normalized;
-                float trace = c0.x + c1.y + c2.z;
-                Quaternion q;
-                if (trace > 0f)
-                {
-                    float s = (float)Math.Sqrt(trace + 1f) * 2f;
-                    q = new Quaternion((c1.z - c2.y) / s, (c2.x - c0.z) / s, (c0.y - c1.x) / s, 0.25f * s);
-                }
-                else if (c0.x > c1.y && c0.x > c2.z)
-                {
-                    float s = (float)Math.Sqrt(1f + c0.x - c1.y - c2.z) * 2f;
-                    q = new Quaternion(0.25f * s, (c1.x + c0.y) / s, (c2.x + c0.z) / s, (c1.z - c2.y) / s);
-                }
-                else if (c1.y > c2.z)
-                {
-                    float s = (float)Math.Sqrt(1f + c1.y - c0.x - c2.z) * 2f;
-                    q = new Quaternion((c1.x + c0.y) / s, 0.25f * s, (c2.y + c1.z) / s, (c2.x - c0.z) / s);
-                }
-                else
-                {
-                    float s = (float)Math.Sqrt(1f + c2.z - c0.x - c1.y) * 2f;
-                    q = new Quaternion((c2.x + c0.z) / s, (c2.y + c1.z) / s, 0.25f * s, (c0.y - c1.x) / s);
-                }
-                return q;
-            }
-        }
 
         public static Matrix4x4 Translate(Vector3 v)
         {
@@ -288,9 +214,6 @@ namespace UnityEngine
                 m32 = -1f,
             };
         }
-
-        public override string ToString() =>
-            $"[{m00:F2} {m01:F2} {m02:F2} {m03:F2}; {m10:F2} {m11:F2} {m12:F2} {m13:F2}; {m20:F2} {m21:F2} {m22:F2} {m23:F2}; {m30:F2} {m31:F2} {m32:F2} {m33:F2}]";
     }
 
     public struct Bounds
@@ -299,9 +222,9 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+        public Vector3 center => m_Center;
+        public Vector3 extents => m_Extents;
+        public Vector3 size => m_Extents * 2f;
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
@@ -321,14 +244,6 @@ namespace UnityEngine
 
         /// <summary>Grows the size by amount (half of it on each side).</summary>
         public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
-        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
     /// <summary>A plane: the points p with Dot(normal, p) + distance == 0; the normal side is positive.</summary>
@@ -355,8 +270,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private int m_Mask;
-
-        public int value { get => m_Mask; set => m_Mask = value; }
 
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };

@@ -40,10 +40,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object obj) => obj != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_Destroyed;
         public override int GetHashCode() => m_InstanceID;
-        public override string ToString() => name ?? GetType().Name;
     }
 
     public sealed class GameObject : Object
@@ -52,9 +50,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_All = new List<GameObject>();
 
         internal readonly List<Component> m_Components = new List<Component>();
-        private bool m_Active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -65,9 +60,7 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_Components[0];
         public int layer { get; set; }
-        public GameObject gameObject => this;
-        public bool activeInHierarchy => m_Active && !m_Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => m_Active = value;
+        public bool activeInHierarchy => !m_Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -171,11 +164,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => m_Parent;
-            set => SetParent(value);
-        }
+        public Transform parent => m_Parent;
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
@@ -219,11 +208,5 @@ namespace UnityEngine
 
         /// <summary>The world scale, taken as the product of the local scales (exact without rotated, skewed parents).</summary>
         public Vector3 lossyScale => m_Parent == null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale);
-
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
     }
 }

@@ -18,17 +18,12 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         public override Bounds bounds => sharedMesh == null ? base.bounds : Physics.WorldBounds(transform.localToWorldMatrix, sharedMesh.bounds);
     }
 
     public struct RaycastHit
     {
-        public Vector3 point;
-        public Vector3 normal;
-        public float distance;
-
         /// <summary>The instance ID of the collider hit; 0 when the ray hit nothing.</summary>
         public int colliderInstanceID;
     }
@@ -39,7 +34,6 @@ namespace UnityEngine
         public Vector3 direction;
         public float distance;
         public int layerMask;
-        public int maxHits;
 
         public RaycastCommand(Vector3 from, Vector3 direction, float distance = float.MaxValue, int layerMask = -5, int maxHits = 1)
         {
@@ -47,7 +41,6 @@ namespace UnityEngine
             this.direction = direction;
             this.distance = distance;
             this.layerMask = layerMask;
-            this.maxHits = maxHits;
         }
 
         /// <summary>
@@ -80,10 +73,10 @@ namespace UnityEngine
                 float nearest = command.distance;
                 foreach (var (box, id, layerBit) in colliders)
                 {
-                    if ((command.layerMask & layerBit) != 0 && Physics.IntersectBox(box, command.from, dir, out float t, out Vector3 normal) && t <= nearest)
+                    if ((command.layerMask & layerBit) != 0 && Physics.IntersectBox(box, command.from, dir, out float t) && t <= nearest)
                     {
                         nearest = t;
-                        hit = new RaycastHit { point = command.from + dir * t, normal = normal, distance = t, colliderInstanceID = id };
+                        hit = new RaycastHit { colliderInstanceID = id };
                     }
                 }
                 results[i] = hit;
@@ -116,10 +109,9 @@ namespace UnityEngine
         }
 
         /// <summary>Where a ray from outside enters a box (slab test); a flat box can be hit, an empty one cannot.</summary>
-        internal static bool IntersectBox(Bounds box, Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
+        internal static bool IntersectBox(Bounds box, Vector3 origin, Vector3 dir, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             Vector3 lo = box.min, hi = box.max;
             if (box.extents.sqrMagnitude == 0f)
                 return false;
@@ -140,11 +132,7 @@ namespace UnityEngine
 
                 float t1 = (min - o) / d, t2 = (max - o) / d;
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > enter)
-                {
-                    enter = t1;
-                    normal = axis == 0 ? new Vector3(-Math.Sign(d), 0, 0) : axis == 1 ? new Vector3(0, -Math.Sign(d), 0) : new Vector3(0, 0, -Math.Sign(d));
-                }
+                enter = Math.Max(enter, t1);
                 exit = Math.Min(exit, t2);
             }
 

@@ -91,9 +91,8 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
-        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public bool enableInstancing { get; set; }
     }
@@ -131,7 +130,6 @@ namespace UnityEngine
             public Mesh mesh;
             public Material material;
             public Matrix4x4[] matrices;
-            public int layer;
             public bool instanced;
         }
 
@@ -142,20 +140,17 @@ namespace UnityEngine
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             if (material == null) throw new ArgumentNullException(nameof(material));
-            DrawCalls.Add(new DrawCall { mesh = mesh, material = material, matrices = new[] { matrix }, layer = layer });
+            DrawCalls.Add(new DrawCall { mesh = mesh, material = material, matrices = new[] { matrix } });
         }
 
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices) =>
-            DrawMeshInstanced(mesh, submeshIndex, material, matrices.ToArray());
-
         /// <summary>Like Unity, refuses more than 1023 instances and a material without instancing.</summary>
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices)
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             if (material == null) throw new ArgumentNullException(nameof(material));
-            if (matrices.Length > 1023) throw new ArgumentOutOfRangeException(nameof(matrices), "Matrix array size must be at most 1023.");
+            if (matrices.Count > 1023) throw new ArgumentOutOfRangeException(nameof(matrices), "Matrix array size must be at most 1023.");
             if (!material.enableInstancing) throw new InvalidOperationException("Material needs to enable instancing for use with DrawMeshInstanced.");
-            DrawCalls.Add(new DrawCall { mesh = mesh, material = material, matrices = (Matrix4x4[])matrices.Clone(), instanced = true });
+            DrawCalls.Add(new DrawCall { mesh = mesh, material = material, matrices = matrices.ToArray(), instanced = true });
         }
     }
 
