@@ -36,9 +36,9 @@ camera.transform.position = new Vector3(0f, 2f, 0f);
 var streamed = new GameObject("Streamed model");
 var controller = streamed.AddComponent<StreamControllerImplementation>();
 controller.url = url;
-controller.hashCode = "sample";
 controller.viewerCamera = camera;
-bool streamedIn = PlayerLoop.RunFramesUntil(() => controller.IsLoaded, 600);
+// The model's parts appear under the controller once it has loaded.
+bool streamedIn = PlayerLoop.RunFramesUntil(() => streamed.transform.childCount > 0, 600);
 PlayerLoop.RunFramesUntil(() => false, 300);
 PrintParts("Camera at (0, 2, 0) looking +Z, the shed behind the wall");
 camera.transform.position = new Vector3(0f, 2f, 40f);

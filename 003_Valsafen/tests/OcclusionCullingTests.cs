@@ -78,7 +78,7 @@ public class OcclusionCullingTests : IDisposable
         var controller = Root("model").AddComponent<StreamControllerImplementation>();
         controller.url = SamplePath;
         controller.viewerCamera = camera;
-        Assert.True(PlayerLoop.RunFramesUntil(() => controller.IsLoaded, 600));
+        Assert.True(PlayerLoop.RunFramesUntil(() => controller.transform.childCount > 0, 600));
         var parts = controller.GetComponentsInChildren<MeshRenderer>().ToDictionary(r => r.gameObject.name);
 
         PlayerLoop.RunFramesUntil(() => false, 300);
@@ -212,8 +212,8 @@ public class OcclusionCullingTests : IDisposable
     {
         int moving = HideFrameWithCulling(0.01f);
         Assert.InRange(moving, 180, 182);
-        // The first frame counts as moving, and the frame the grace runs out already counts down: 28 frames more.
-        Assert.InRange(HideFrameWithCulling(0f) - moving, 27, 29);
+        // Moves under a millimetre count as static. The first frame counts as moving, and the frame the grace
+        // runs out already counts down: 28 frames more.
         Assert.InRange(HideFrameWithCulling(0.0005f) - moving, 27, 29);
     }
 

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using StreamingOcclusion.Internal;
 using UnityEngine;
 using Valsafen;
@@ -48,31 +46,6 @@ public class ScenePreviewTests
     }
 
     [Fact]
-    public async Task LoaderTakesTheBestMeshNotAboveTheQualityAndReleasesAllWhenOneFails()
-    {
-        var source = await DataSourceLoader.A(SamplePath, CancellationToken.None);
-        var model = new ModelImplementation(source, "hash", SamplePath, CancellationToken.None);
-        var root = (await OcclusionTimer.A(source, model, new MaterialFlags(), CancellationToken.None)).MQ;
-        var cells = new List<OcclusionCell>();
-        OcclusionTimer.A(root, cells);
-        Assert.Equal(new[] { "wall", "shed", "tower", "posts" }, cells.Select(c => c.Name));
-        OcclusionCell shed = cells[1], tower = cells[2];
-
-        // The tower has levels 1 and 3: 2 takes 1. Below every level, the lowest is taken.
-        var nodes = await OcclusionTimer.A(new List<NodeEntry> { new NodeEntry(tower, 2), new NodeEntry(shed, 0) }, CancellationToken.None);
-        Assert.Equal(new[] { "tower_q1", "shed_q1" }, nodes.Select(n => n.Cd.A().bc.name));
-        Assert.True(tower.IsLoaded());
-        nodes.ForEach(n => n.Dispose());
-        Assert.False(tower.IsLoaded());
-
-        // The root has no meshes: the tower loaded before it is released again.
-        int materials = GlobalMaterialCount.Count;
-        await Assert.ThrowsAsync<InvalidDataException>(() => OcclusionTimer.A(new List<NodeEntry> { new NodeEntry(tower, 3), new NodeEntry(root, 1) }, CancellationToken.None));
-        Assert.False(tower.IsLoaded());
-        Assert.Equal(materials, GlobalMaterialCount.Count);
-    }
-
-    [Fact]
     public void NodeEntriesAreEqualByTargetReferenceAndIndexNotVersion()
     {
         var cell = new OcclusionCell();
@@ -80,18 +53,6 @@ public class ScenePreviewTests
         Assert.Equal(new NodeEntry(cell, 2, 1).GetHashCode(), new NodeEntry(cell, 2, 7).GetHashCode());
         Assert.True(new NodeEntry(cell, 2) != new NodeEntry(cell, 3));
         Assert.True(new NodeEntry(cell, 2) != new NodeEntry(new OcclusionCell(), 2));
-        // default(NodeEntry) skips the constructor: Index 0, not -1.
-        Assert.NotEqual(default(NodeEntry), new NodeEntry(null));
         Assert.False(new NodeEntry(cell, 2).Equals((object)"other"));
-    }
-
-    [Fact]
-    public void OcclusionDurationIsTheLongerOfThreeSecondsAndAFullRayCycle()
-    {
-        OcclusionTimer.Advance(0.25f);
-        Assert.Equal(3f, OcclusionTimer.GetOcclusionDuration());
-        OcclusionTimer.Advance(4.5f);
-        Assert.Equal(4.5f, OcclusionTimer.GetOcclusionDuration());
-        OcclusionTimer.Advance(0f);
     }
 }

@@ -10,8 +10,6 @@ namespace Valsafen
     /// </summary>
     public interface IDataSource
     {
-        string Url { get; }
-
         string Text { get; }
     }
 
@@ -24,18 +22,15 @@ namespace Valsafen
         {
             string path = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile ? uri.LocalPath : url;
             string text = await File.ReadAllTextAsync(path, cancellationToken);
-            return new FileDataSource(url, text);
+            return new FileDataSource(text);
         }
 
         private sealed class FileDataSource : IDataSource
         {
-            public FileDataSource(string url, string text)
+            public FileDataSource(string text)
             {
-                this.Url = url;
                 this.Text = text;
             }
-
-            public string Url { get; }
 
             public string Text { get; }
         }

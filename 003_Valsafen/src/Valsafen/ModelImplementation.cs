@@ -4,21 +4,13 @@ namespace Valsafen
     using UnityEngine;
 
     /// <summary>
-    /// A streamed model as its viewer sees it: where it comes from and the camera it is viewed through.
+    /// A streamed model as its viewer sees it: the camera it is viewed through. Of where the model comes from
+    /// (its data, hash code and url) nothing is read here.
     /// </summary>
     public class ModelImplementation
     {
-        private readonly IDataSource dataSource;
-        private readonly string hashCode;
-        private readonly string url;
-        private readonly CancellationToken cancellationToken;
-
         public ModelImplementation(IDataSource dataSource, string hashCode, string url, CancellationToken cancellationToken)
         {
-            this.dataSource = dataSource;
-            this.hashCode = hashCode;
-            this.url = url;
-            this.cancellationToken = cancellationToken;
         }
 
         public Camera ViewerCamera { get; set; }

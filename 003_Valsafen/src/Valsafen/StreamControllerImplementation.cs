@@ -28,7 +28,6 @@ namespace Valsafen
         private BoundingBoxOnlyConfig boundingBoxOnlyConfig;
 
         public string url;
-        public string hashCode;
         public Camera viewerCamera;
         public int timeSlicing = 4;
         public int raysPerFrame = 256;
@@ -39,13 +38,10 @@ namespace Valsafen
         private StreamingOcclusionCulling culling;
         private Camera lastCamera;
 
-        /// <summary>Set once the model's parts are in the scene and the culling runs.</summary>
-        public bool IsLoaded => this.culling != null;
-
         private async void Start()
         {
             var dataSource = await DataSourceLoader.A(this.url, CancellationToken.None);
-            this.model = new ModelImplementation(dataSource, this.hashCode, this.url, CancellationToken.None) { ViewerCamera = this.viewerCamera };
+            this.model = new ModelImplementation(dataSource, null, this.url, CancellationToken.None) { ViewerCamera = this.viewerCamera };
             var tree = await OcclusionTimer.A(dataSource, this.model, new MaterialFlags { normals = NormalsMode.OriginalVertexNormals }, CancellationToken.None);
             var cells = new List<OcclusionCell>();
             OcclusionTimer.A(tree.MQ, cells);

@@ -14,7 +14,6 @@ namespace StreamingOcclusion.Internal
     internal sealed class ModelTree
     {
         public OcclusionCell MQ;
-        public ModelImplementation Model;
     }
 
     /// <summary>
@@ -51,7 +50,7 @@ namespace StreamingOcclusion.Internal
             cancellationToken.ThrowIfCancellationRequested();
             var root = JsonConvert.DeserializeObject<OcclusionCell>(dataSource.Text);
             SetFlags(root, flags);
-            return Task.FromResult(new ModelTree { MQ = root, Model = model });
+            return Task.FromResult(new ModelTree { MQ = root });
         }
 
         private static void SetFlags(OcclusionCell cell, MaterialFlags flags)
