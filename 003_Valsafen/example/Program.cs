@@ -17,7 +17,7 @@ var preview = new ScenePreview(url, "sample", container.transform, 1, Cancellati
 container.AddComponent<PreviewHost>().Preview = preview;
 
 // The model loads in the background; Draw draws nothing until it is in.
-bool loaded = PlayerLoop.RunFramesUntil(() => Graphics.DrawCalls.Count > 0, 600);
+bool loaded = PlayerLoop.RunFramesUntil(() => Graphics.DrawCalls.Count > 0, 3000);
 PlayerLoop.RunFrame();
 Console.WriteLine($"Frame {Time.frameCount}: {(loaded ? Graphics.DrawCalls.Count : 0)} draw calls for {url}");
 foreach (var call in Graphics.DrawCalls)
@@ -38,7 +38,7 @@ var controller = streamed.AddComponent<StreamControllerImplementation>();
 controller.url = url;
 controller.viewerCamera = camera;
 // The model's parts appear under the controller once it has loaded.
-bool streamedIn = PlayerLoop.RunFramesUntil(() => streamed.transform.childCount > 0, 600);
+bool streamedIn = PlayerLoop.RunFramesUntil(() => streamed.transform.childCount > 0, 3000);
 PlayerLoop.RunFramesUntil(() => false, 300);
 PrintParts("Camera at (0, 2, 0) looking +Z, the shed behind the wall");
 camera.transform.position = new Vector3(0f, 2f, 40f);

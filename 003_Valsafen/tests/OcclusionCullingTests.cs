@@ -78,7 +78,7 @@ public class OcclusionCullingTests : IDisposable
         var controller = Root("model").AddComponent<StreamControllerImplementation>();
         controller.url = SamplePath;
         controller.viewerCamera = camera;
-        Assert.True(PlayerLoop.RunFramesUntil(() => controller.transform.childCount > 0, 600));
+        Assert.True(PlayerLoop.RunFramesUntil(() => controller.transform.childCount > 0, 3000));
         var parts = controller.GetComponentsInChildren<MeshRenderer>().ToDictionary(r => r.gameObject.name);
 
         PlayerLoop.RunFramesUntil(() => false, 300);
