@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace Microsoft.CognitiveServices.Speech.Audio
 {
-    public class AudioConfig : IDisposable
+    public class AudioConfig
     {
         internal readonly AudioInputStream Stream;
 
@@ -23,11 +23,9 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         {
             return new AudioConfig(audioStream);
         }
-
-        public void Dispose() { }
     }
 
-    public abstract class AudioInputStream : IDisposable
+    public abstract class AudioInputStream
     {
         public static PushAudioInputStream CreatePushStream()
         {
@@ -39,8 +37,6 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         /// nothing came within timeoutMs.
         /// </summary>
         internal abstract int Read(byte[] buffer, int timeoutMs);
-
-        public virtual void Dispose() { }
     }
 
     public class PushAudioInputStream : AudioInputStream
@@ -105,16 +101,11 @@ namespace Microsoft.CognitiveServices.Speech.Audio
     }
 
     /// <summary>The app's side of a pull stream: Read fills dataBuffer and returns the count, 0 at the end.</summary>
-    public abstract class PullAudioInputStreamCallback : IDisposable
+    public abstract class PullAudioInputStreamCallback
     {
         public abstract int Read(byte[] dataBuffer, uint size);
 
         public virtual void Close() { }
-
-        public void Dispose()
-        {
-            Close();
-        }
     }
 
     /// <summary>

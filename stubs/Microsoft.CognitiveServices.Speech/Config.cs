@@ -17,7 +17,6 @@ namespace Microsoft.CognitiveServices.Speech
         SpeechServiceConnection_SynthVoice,
         SpeechServiceConnection_SynthOutputFormat,
         SpeechServiceConnection_LanguageIdMode,
-        SpeechServiceConnection_AutoDetectSourceLanguages,
         SpeechServiceConnection_AutoDetectSourceLanguageResult,
         SpeechServiceResponse_OutputFormatOption,
         SpeechServiceResponse_SynthesisFirstByteLatencyMs,
@@ -34,7 +33,6 @@ namespace Microsoft.CognitiveServices.Speech
     public enum SpeechSynthesisOutputFormat
     {
         Raw16Khz16BitMonoPcm,
-        Riff16Khz16BitMonoPcm,
     }
 
     public enum ResultReason
@@ -45,7 +43,6 @@ namespace Microsoft.CognitiveServices.Speech
         RecognizedSpeech = 3,
         TranslatingSpeech = 6,
         TranslatedSpeech = 7,
-        SynthesizingAudio = 8,
         SynthesizingAudioCompleted = 9,
         SynthesizingAudioStarted = 12,
     }
@@ -78,15 +75,15 @@ namespace Microsoft.CognitiveServices.Speech
 
         public string GetProperty(PropertyId id) => GetProperty(id.ToString());
 
-        public string GetProperty(string name)
+        private string GetProperty(string name)
         {
             lock (values)
                 return values.TryGetValue(name, out var value) ? value : "";
         }
 
-        public void SetProperty(PropertyId id, string value) => SetProperty(id.ToString(), value);
+        internal void SetProperty(PropertyId id, string value) => SetProperty(id.ToString(), value);
 
-        public void SetProperty(string name, string value)
+        private void SetProperty(string name, string value)
         {
             lock (values)
                 values[name] = value;
@@ -144,7 +141,7 @@ namespace Microsoft.CognitiveServices.Speech
             SetProperty(PropertyId.SpeechServiceConnection_SynthOutputFormat, format.ToString());
         }
 
-        public string GetProperty(PropertyId id) => Properties.GetProperty(id);
+        internal string GetProperty(PropertyId id) => Properties.GetProperty(id);
 
         public void SetProperty(PropertyId id, string value) => Properties.SetProperty(id, value);
     }
@@ -177,7 +174,7 @@ namespace Microsoft.CognitiveServices.Speech
             return config;
         }
 
-        public ReadOnlyCollection<string> TargetLanguages => targetLanguages.AsReadOnly();
+        internal ReadOnlyCollection<string> TargetLanguages => targetLanguages.AsReadOnly();
 
         public void AddTargetLanguage(string language)
         {

@@ -187,7 +187,7 @@ namespace Microsoft.CognitiveServices.Speech
             AuthorizationToken = config.AuthorizationToken;
         }
 
-        public PropertyCollection Properties { get; } = new PropertyCollection();
+        private PropertyCollection Properties { get; } = new PropertyCollection();
 
         public string AuthorizationToken
         {

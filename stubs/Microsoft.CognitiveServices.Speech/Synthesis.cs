@@ -24,30 +24,23 @@ namespace Microsoft.CognitiveServices.Speech
         public SpeechSynthesisResult Result { get; }
     }
 
-    public class SpeechSynthesisResult : IDisposable
+    public class SpeechSynthesisResult
     {
         internal readonly SynthesisAudio Audio;
         internal CancellationReason CancellationReason;
         internal CancellationErrorCode ErrorCode;
         internal string ErrorDetails = "";
 
-        internal SpeechSynthesisResult(string resultId, ResultReason reason, byte[] audioData, SynthesisAudio audio)
+        internal SpeechSynthesisResult(string resultId, ResultReason reason, SynthesisAudio audio)
         {
             ResultId = resultId;
             Reason = reason;
-            AudioData = audioData;
             Audio = audio;
         }
 
         public string ResultId { get; }
         public ResultReason Reason { get; }
-        public byte[] AudioData { get; }
-        public TimeSpan AudioDuration => TimeSpan.FromSeconds(AudioData.Length / 32000.0);
         public PropertyCollection Properties { get; } = new PropertyCollection();
-
-        public void Dispose()
-        {
-        }
     }
 
     public class SpeechSynthesisCancellationDetails
@@ -64,9 +57,9 @@ namespace Microsoft.CognitiveServices.Speech
             return new SpeechSynthesisCancellationDetails(result);
         }
 
-        public CancellationReason Reason { get; }
-        public CancellationErrorCode ErrorCode { get; }
-        public string ErrorDetails { get; }
+        private CancellationReason Reason { get; }
+        private CancellationErrorCode ErrorCode { get; }
+        private string ErrorDetails { get; }
 
         public override string ToString()
         {
@@ -109,15 +102,9 @@ namespace Microsoft.CognitiveServices.Speech
                 return count;
             }
         }
-
-        internal byte[] ToArray()
-        {
-            lock (data)
-                return data.ToArray();
-        }
     }
 
-    public class AudioDataStream : IDisposable
+    public class AudioDataStream
     {
         private readonly SynthesisAudio audio;
         private long position;
@@ -139,26 +126,15 @@ namespace Microsoft.CognitiveServices.Speech
             position += count;
             return (uint)count;
         }
-
-        public void Dispose()
-        {
-        }
     }
 
     public class ConnectionEventArgs : EventArgs
     {
-        internal ConnectionEventArgs(string sessionId)
-        {
-            SessionId = sessionId;
-        }
-
-        public string SessionId { get; }
     }
 
     /// <summary>The synthesizer's connection: nothing is reached, Open and Close only raise the events.</summary>
-    public sealed class Connection : IDisposable
+    public sealed class Connection
     {
-        private readonly string sessionId = Guid.NewGuid().ToString("N");
         private bool open;
 
         public event EventHandler<ConnectionEventArgs> Connected;
@@ -188,12 +164,7 @@ namespace Microsoft.CognitiveServices.Speech
                     return;
                 open = value;
             }
-            (value ? Connected : Disconnected)?.Invoke(this, new ConnectionEventArgs(sessionId));
-        }
-
-        public void Dispose()
-        {
-            Close();
+            (value ? Connected : Disconnected)?.Invoke(this, new ConnectionEventArgs());
         }
     }
 
@@ -211,7 +182,6 @@ namespace Microsoft.CognitiveServices.Speech
         internal Connection connection;
 
         public event EventHandler<SpeechSynthesisEventArgs> SynthesisStarted;
-        public event EventHandler<SpeechSynthesisEventArgs> Synthesizing;
         public event EventHandler<SpeechSynthesisEventArgs> SynthesisCompleted;
         public event EventHandler<SpeechSynthesisEventArgs> SynthesisCanceled;
 
@@ -268,7 +238,7 @@ namespace Microsoft.CognitiveServices.Speech
             long firstByteMs = -1;
             string error = null;
             connection?.Change(true);
-            var startedResult = new SpeechSynthesisResult(resultId, ResultReason.SynthesizingAudioStarted, new byte[0], audio);
+            var startedResult = new SpeechSynthesisResult(resultId, ResultReason.SynthesizingAudioStarted, audio);
             SynthesisStarted?.Invoke(this, new SpeechSynthesisEventArgs(startedResult));
             started.TrySetResult(startedResult);
             try
@@ -302,7 +272,6 @@ namespace Microsoft.CognitiveServices.Speech
                     var chunk = new byte[read];
                     Array.Copy(buffer, chunk, read);
                     audio.Append(chunk);
-                    Synthesizing?.Invoke(this, new SpeechSynthesisEventArgs(new SpeechSynthesisResult(resultId, ResultReason.SynthesizingAudio, chunk, audio)));
                 }
                 pipe.Wait();
                 espeak.WaitForExit();
@@ -332,7 +301,7 @@ namespace Microsoft.CognitiveServices.Speech
             SpeechSynthesisResult result;
             if (error == null && !job.Stopped)
             {
-                result = new SpeechSynthesisResult(resultId, ResultReason.SynthesizingAudioCompleted, audio.ToArray(), audio);
+                result = new SpeechSynthesisResult(resultId, ResultReason.SynthesizingAudioCompleted, audio);
                 result.Properties.SetProperty(PropertyId.SpeechServiceResponse_SynthesisFirstByteLatencyMs, firstByteMs.ToString());
                 result.Properties.SetProperty(PropertyId.SpeechServiceResponse_SynthesisFinishLatencyMs, watch.ElapsedMilliseconds.ToString());
                 audio.Finish();
@@ -340,7 +309,7 @@ namespace Microsoft.CognitiveServices.Speech
             }
             else
             {
-                result = new SpeechSynthesisResult(resultId, ResultReason.Canceled, audio.ToArray(), audio);
+                result = new SpeechSynthesisResult(resultId, ResultReason.Canceled, audio);
                 result.CancellationReason = job.Stopped ? CancellationReason.CancelledByUser : CancellationReason.Error;
                 result.ErrorCode = job.Stopped ? CancellationErrorCode.NoError : CancellationErrorCode.RuntimeError;
                 result.ErrorDetails = error ?? "";
