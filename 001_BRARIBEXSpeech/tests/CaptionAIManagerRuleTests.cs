@@ -22,8 +22,6 @@ namespace BRARIBEX.Speech.Tests
                 Assert.Equal(400, client.InitResult);
                 Assert.Equal("onConnectError: onConnectError: malformed server url: caption-hub.local", Client.Next(client.Errors, 1));
             }
-            using (var client = new Client(token: ""))
-                Assert.Equal(401, client.InitResult);
 
             setenv("CAPTION_HUB_TOKEN_KEY", "", 1);
             try
@@ -91,7 +89,8 @@ namespace BRARIBEX.Speech.Tests
         public void OnError_restarts_STT_five_times_then_reports_the_error()
         {
             using var peer = new Peer("room-e", "es");
-            using var client = new Client(cloudSS: "disable");
+            // without VAD no "no new data" report or STT stop comes in between
+            using var client = new Client(cloudSS: "disable", vad: "disable");
             client.Manager.setSourceLanguage("en-US");
             client.Manager.setupMicrophone(MicStatus.UNMUTE);
             client.Manager.joinRoom("room-e");

@@ -124,11 +124,11 @@ namespace BRARIBEX.Speech.Tests
         /// <summary>Console.Error, where UnityEngine.Debug writes, copied into a buffer.</summary>
         class LogTee : TextWriter
         {
-            readonly TextWriter inner = Console.Error;
+            public readonly TextWriter Inner = Console.Error;
             readonly StringBuilder text = new StringBuilder();
-            public override Encoding Encoding => inner.Encoding;
-            public override void Write(char value) { lock (text) text.Append(value); inner.Write(value); }
-            public override void WriteLine(string value) { lock (text) text.AppendLine(value); inner.WriteLine(value); }
+            public override Encoding Encoding => Inner.Encoding;
+            public override void Write(char value) { lock (text) text.Append(value); Inner.Write(value); }
+            public override void WriteLine(string value) { lock (text) text.AppendLine(value); Inner.WriteLine(value); }
             public string Text { get { lock (text) return text.ToString(); } }
         }
 
@@ -157,6 +157,7 @@ namespace BRARIBEX.Speech.Tests
             recognizer.Stop();
             recognizer.deInitialize();
             recognizer.write(new byte[320]);
+            Console.SetError(log.Inner);
 
             var text = log.Text;
             foreach (var warning in new[] {

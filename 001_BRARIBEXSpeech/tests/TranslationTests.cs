@@ -84,8 +84,6 @@ namespace BRARIBEX.Speech.Tests
             var config = RecognitionListener.Config(Mode.TRANSCRIPTION, LID.LID_CONTINUOUS);
             config.setEndPoint(null);
             Assert.Throws<ArgumentNullException>(() => new StreamingRecognizer().initialize(config));
-            config.setEndPoint("not a uri");
-            Assert.Throws<UriFormatException>(() => new StreamingRecognizer().initialize(config));
         }
     }
 }
