@@ -3,7 +3,7 @@ using System.IO;
 
 namespace BRARIBEX.Speech.Tests
 {
-    /// <summary>Speech for the tests, made at run time: espeak-ng, resampled by sox to 16 kHz 16-bit mono PCM.</summary>
+    /// <summary>Speech for the tests, made at run time: espeak-ng, resampled by sox to 16 kHz 16-bit mono PCM (no dither, so the same every run).</summary>
     public static class TestAudio
     {
         public static byte[] Speak(string text, string voice = "en-us")
@@ -14,7 +14,7 @@ namespace BRARIBEX.Speech.Tests
                 UseShellExecute = false,
             };
             psi.ArgumentList.Add("-c");
-            psi.ArgumentList.Add("espeak-ng -v \"$0\" -s 150 --stdout \"$1\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw -");
+            psi.ArgumentList.Add("espeak-ng -v \"$0\" -s 150 --stdout \"$1\" | sox -D -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw -");
             psi.ArgumentList.Add(voice);
             psi.ArgumentList.Add(text);
             using var process = Process.Start(psi);

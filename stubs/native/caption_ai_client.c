@@ -5,7 +5,7 @@
  * form and that a token is given; rooms, their caption status and locales, meetings and the relay
  * of captions are kept here. Cloud speech gathers the audio a client sends per utterance and, when
  * the client reports the end of speech or a muted mic, recognizes it with pocketsphinx_continuous
- * (pocketsphinx-en-us) and translates it with apertium (eng-spa, spa-eng) on a thread of its own.
+ * (pocketsphinx-en-us) and translates it with apertium (eng-spa) on a thread of its own.
  * Settings (environment): CAPTION_HUB_TOKEN_KEY and CAPTION_HUB_TOKEN_REGION, the speech key and
  * region CAC_requestAzureToken hands out (sign-in is not rebuilt; an empty key fails the request),
  * default "caption-hub-local-key" and "local". */
@@ -309,7 +309,7 @@ static char *recognize(const Buf *pcm, const char *lang, char **error) {
     return text;
 }
 static char *translate(const char *text, const char *from, const char *to, char **error) {
-    static const char *pairs[][3] = {{"en", "es", "eng-spa"}, {"es", "en", "spa-eng"}};
+    static const char *pairs[][3] = {{"en", "es", "eng-spa"}};
     if (!strcmp(from, to)) return strdup(text);
     for (size_t i = 0; i < sizeof pairs / sizeof *pairs; i++)
         if (!strcmp(pairs[i][0], from) && !strcmp(pairs[i][1], to)) {
