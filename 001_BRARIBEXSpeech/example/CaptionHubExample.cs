@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using BRARIBEX.Speech;
@@ -15,7 +13,7 @@ public static class CaptionHubExample
 {
     public static void Run()
     {
-        var speech = Speak("hello everybody welcome to the meeting");
+        var speech = SynthesisExample.Speak("hello everybody welcome to the meeting");
         foreach (var cloudSS in new[] { "enable", "disable" })
         {
             Console.WriteLine($"== CaptionAIManager, CloudSS {cloudSS}");
@@ -47,18 +45,5 @@ public static class CaptionHubExample
             manager.leaveRoom();
             manager.deInit();
         }
-    }
-
-    static byte[] Speak(string text)
-    {
-        var psi = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add("-c");
-        psi.ArgumentList.Add("espeak-ng -v en-us -s 140 --stdout \"$0\" | sox -t wav - -r 16000 -c 1 -b 16 -e signed-integer -t raw -");
-        psi.ArgumentList.Add(text);
-        using var process = Process.Start(psi);
-        using var pcm = new MemoryStream();
-        process.StandardOutput.BaseStream.CopyTo(pcm);
-        process.WaitForExit();
-        return pcm.ToArray();
     }
 }

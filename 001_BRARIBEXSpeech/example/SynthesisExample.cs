@@ -57,7 +57,7 @@ public static class SynthesisExample
     }
 
     /// <summary>espeak-ng speech resampled by sox to the 16 kHz 16-bit mono PCM the recognizer takes.</summary>
-    private static byte[] Speak(string text)
+    internal static byte[] Speak(string text)
     {
         var psi = new ProcessStartInfo("bash") { RedirectStandardOutput = true, UseShellExecute = false };
         psi.ArgumentList.Add("-c");
