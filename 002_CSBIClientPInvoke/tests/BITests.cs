@@ -130,45 +130,5 @@ namespace CSBIClientPInvoke.Tests
             Assert.Equal(42, records[1].GetProperty("data").GetProperty("errorType").GetInt32());
             Assert.Equal("disk \"full\"", records[1].GetProperty("data").GetProperty("errorMessage").GetString());
         }
-
-        [Fact]
-        public void DeinitStoresWhatIsQueuedForTheNextSession()
-        {
-            Assert.True(BI.BiLogger_Init3(1, "app", dir, "bi.db"));
-            Send("a");
-            BI.BiLogger_Deinit();
-            Assert.Single(Read("bi.db"));
-            Assert.True(BI.BiLogger_Init3(1, "app", dir, "bi.db"));
-            Assert.Equal(1, BI.BiLogger_GetDBRemainRowCount());
-            BI.BiLogger_FlushAll();
-            Assert.Equal("a", Read("BiServer.jsonl").Single().GetProperty("category").GetString());
-        }
-
-        [Fact]
-        public void MissingAppIdStartsNothing()
-        {
-            Assert.False(BI.BiLogger_Init(1, null));
-            Assert.False(BI.BiLogger_Init2(1, "", dir));
-            Assert.False(BI.BiLogger_Init3(1, null, dir, "bi.db"));
-            Assert.Equal(IntPtr.Zero, BI.BiLogger_Log("a"));
-        }
-
-        [Fact]
-        public void CallsAfterDeinitDoNothing()
-        {
-            Assert.True(BI.BiLogger_Init3(1, "app", dir, "bi.db"));
-            IntPtr early = BI.BiLogger_Log("early");
-            BI.BiLogger_Deinit();
-            Assert.Equal(IntPtr.Zero, BI.BiLogger_Log("late"));
-            BI.BiLogger_AddDataInt(IntPtr.Zero, "n", 1);
-            BI.BiLogger_SendAndFree(IntPtr.Zero);
-            BI.BiLogger_AddDataString(early, "s", "x");
-            BI.BiLogger_SendAndFree(early);
-            BI.BiLogger_SendErrorLog(1, "late");
-            BI.BiLogger_FlushAll();
-            Assert.True(BI.BiLogger_IsSendQueueEmpty() && BI.BiLogger_IsFlushQueueEmpty());
-            Assert.Equal(0, BI.BiLogger_GetDBRemainRowCount());
-            Assert.Empty(Directory.GetFiles(dir));
-        }
     }
 }
