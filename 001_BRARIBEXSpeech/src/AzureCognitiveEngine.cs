@@ -62,8 +62,8 @@ namespace BRARIBEX.Speech
         private Connection mConnection;
 
         /// <summary>
-        /// Only initAudioStream() sets this to true, and nothing sets it back. Once a push stream
-        /// is set up, later starts keep reading from mAudioConfig instead of the default
+        /// Only initAudioStream() sets this to true, and nothing sets it back. Once a push or pull
+        /// stream is set up, later starts keep reading from mAudioConfig instead of the default
         /// microphone.
         /// </summary>
         private bool mIsStreaming = false;
@@ -646,6 +646,12 @@ namespace BRARIBEX.Speech
             else
             {
                 UnityLog.LogInfo("initAudioStream microphone source " + speechConfiguration.getMicrophoneSource());
+                if (speechConfiguration.getCaptionPullAudioStream() != null)
+                {
+                    mAudioPullInputStream = AudioInputStream.CreatePullStream(speechConfiguration.getCaptionPullAudioStream());
+                    mAudioConfig = AudioConfig.FromStreamInput(mAudioPullInputStream);
+                    mIsStreaming = true;
+                }
             }
             
         }

@@ -992,12 +992,12 @@ namespace BRARIBEX.Speech
         }
         
         /// <summary>
-        /// Format "u" yields "yyyy-MM-dd HH:mm:ssZ". Replacing the space gives a T separator, but
-        /// the trailing Z remains even though the time is local.
+        /// Format "o" of a local time yields ISO 8601 with the local offset,
+        /// "yyyy-MM-ddTHH:mm:ss.fffffff+hh:mm".
         /// </summary>
-        static string toLocalIso8601(DateTime dateTime)
+        internal static string toLocalIso8601(DateTime dateTime)
         {
-            return dateTime.ToLocalTime().ToString("u").Replace(" ", "T");
+            return dateTime.ToLocalTime().ToString("o");
         }
 
         #endregion ------------Setter------------
@@ -1172,9 +1172,14 @@ namespace BRARIBEX.Speech
         {
             // Receives a confirmed speech frame. In SDK mode the frame is written before STT is
             // started, so the first frame after a stop may be written to a recognizer that is not
-            // yet running. In cloud mode each frame is sent to the hub as JSON.
+            // yet running; while the mic is muted it is dropped and STT stays off. In cloud mode
+            // each frame is sent to the hub as JSON.
             if (!cloudSS)
             {
+                if (micStatus != MicStatus.UNMUTE)
+                {
+                    return;
+                }
                 if (streamingRecognizer != null)
                 {
                     streamingRecognizer.write(frame);
@@ -1663,16 +1668,16 @@ namespace BRARIBEX.Speech
         }
 
         /// <summary>
-        /// Called from onError. isSTTStarted is forced to false so STT_Start does not skip a
-        /// recognizer that the SDK has already cancelled. It restarts only while captions are on,
-        /// speech is active and the mic is unmuted.
+        /// Called from onError. The recognizer that the SDK has cancelled is stopped first, so
+        /// STT_Start neither skips it nor finds it still started. It restarts only while captions
+        /// are on, speech is active and the mic is unmuted.
         /// </summary>
         void STT_Restart()
         {
             if (roomCaptionStatus == 1 && isSpeech == true && micStatus == MicStatus.UNMUTE)
             {
                 UnityLog.LogInfo("STT_Restart restart STT");
-                isSTTStarted = false;
+                STT_Stop();
                 STT_Start();
             }
             else

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace BRARIBEX.Speech
@@ -26,6 +27,9 @@ namespace BRARIBEX.Speech
 
         private static bool isSTSTtarted = false;
 
+        private string captionUserId;
+        private string captionUserName;
+
         public delegate void textEventListener(Caption caption);
 
         public delegate void audioEventListener(byte[] audioData);
@@ -39,7 +43,8 @@ namespace BRARIBEX.Speech
         /// </summary>
         public int init(string userId, string userName, textEventListener textListener, audioEventListener audioListener)
         {
-            // userId and userName are not used.
+            captionUserId = userId;
+            captionUserName = userName;
             textEvent = textListener;
             audioEvent = audioListener;
 
@@ -222,9 +227,9 @@ namespace BRARIBEX.Speech
 
 
                 Caption result2 = new Caption();
-                result2.uid = "test";
-                result2.userName = "test";
-                result2.clientTs = "test";
+                result2.uid = speechToSpeech?.captionUserId;
+                result2.userName = speechToSpeech?.captionUserName;
+                result2.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
                 result2.isCompleted = true;
                 // The keys ResultId, Reason, Text, Duration and Offset must be present. A missing
                 // key throws KeyNotFoundException.
@@ -247,9 +252,9 @@ namespace BRARIBEX.Speech
             {
 
                 Caption result2 = new Caption();
-                result2.uid = "test";
-                result2.userName = "test";
-                result2.clientTs = "test";
+                result2.uid = speechToSpeech?.captionUserId;
+                result2.userName = speechToSpeech?.captionUserName;
+                result2.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
                 result2.isCompleted = false;
                 result2.resultId = result["ResultId"];
                 result2.resultReason = result["Reason"];

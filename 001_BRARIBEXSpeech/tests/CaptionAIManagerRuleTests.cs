@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -85,7 +86,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.True(eventually(false));
         }
 
-        [Fact]
+        [Fact] // 9k
         public void OnError_restarts_STT_five_times_then_reports_the_error()
         {
             using var peer = new Peer("room-e", "es");
@@ -94,17 +95,36 @@ namespace BRARIBEX.Speech.Tests
             client.Manager.setSourceLanguage("en-US");
             client.Manager.setupMicrophone(MicStatus.UNMUTE);
             client.Manager.joinRoom("room-e");
+            Assert.Equal(0, client.Manager.enableCaption("en", (name, c) => client.Captions.Add(c)));
             Assert.Equal(SttStatus.START, Client.Next(client.Stt, 5));
+            var speech = Client.Speech.Concat(TestAudio.Silence(1.5)).ToArray();
+
+            // the recognizer fails (no pocketsphinx on the PATH): the Speech SDK cancels it with an error
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            try
+            {
+                client.Write(speech);
+                Assert.Equal(SttStatus.STOP, Client.Next(client.Stt, 60));
+                Assert.Equal(SttStatus.START, Client.Next(client.Stt, 5));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            client.Write(speech);
+            Assert.False(string.IsNullOrEmpty(client.Final()?.text));
+
             // the recognizer's listener, as the Speech SDK reports cancellations to it
             var type = typeof(CaptionAIManager).GetNestedType("speechEventHandler", BindingFlags.NonPublic);
             var sdk = (IEventHandler)Activator.CreateInstance(type, client.Manager);
-
             sdk.onError("{\"Reason\":\"CancelledByUser\",\"Code\":\"NoError\",\"ErrorDetails\":\"\"}");
             Assert.Empty(client.Stt);
             const string error = "{\"Reason\":\"Error\",\"Code\":\"ConnectionFailure\",\"ErrorDetails\":\"lost\"}";
-            for (int i = 0; i < 5; i++)
+            for (int i = 1; i < 5; i++)
             {
                 sdk.onError(error);
+                Assert.Equal(SttStatus.STOP, Client.Next(client.Stt, 1));
                 Assert.Equal(SttStatus.START, Client.Next(client.Stt, 1));
             }
             Assert.Empty(client.Errors);

@@ -182,6 +182,24 @@ namespace BRARIBEX.Speech.Tests
             }
         }
 
+        [Fact] // 9f, SDK mode with VAD
+        public void Muted_speech_neither_reaches_the_recognizer_nor_starts_STT_in_SDK_mode()
+        {
+            using var client = new Client(cloudSS: "disable");
+            client.Manager.setVadSilenceDurationMs(500);
+            client.Open("room-f2");
+            var speech = Client.Speech.Concat(TestAudio.Silence(1.5)).ToArray();
+            client.Manager.muteMicrophone();
+            client.Write(speech);
+            Thread.Sleep(1000);
+            Assert.Empty(client.Stt);
+            client.Manager.unMuteMicrophone();
+            client.Write(speech);
+
+            Assert.NotNull(client.Final());
+            Assert.Equal(SttStatus.START, Client.Next(client.Stt));
+        }
+
         [Fact] // 9g: waits for the 30 s and 15 s watchdogs
         public void Silence_detector_reminds_then_stops_STT_and_replyActive_false_stops_it_at_once()
         {

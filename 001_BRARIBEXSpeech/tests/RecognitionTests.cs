@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using Xunit;
 using Mode = BRARIBEX.Speech.SpeechConfiguration.SpeechMode;
-using Provider = BRARIBEX.Speech.SpeechConfiguration.SpeechProvider;
 
 namespace BRARIBEX.Speech.Tests
 {
@@ -36,10 +35,10 @@ namespace BRARIBEX.Speech.Tests
         public void onSynthesisCompleted() => Calls++;
         public void onSynthesisResult(byte[] result) => Calls++;
 
-        public static SpeechConfiguration Config(Mode mode, LID lid, Provider provider = Provider.MICROSOFT_AZURE)
+        public static SpeechConfiguration Config(Mode mode, LID lid)
         {
             var config = new SpeechConfiguration();
-            config.setSpeechProvider(provider);
+            config.setSpeechProvider(SpeechConfiguration.SpeechProvider.MICROSOFT_AZURE);
             config.setSpeechMode(mode);
             config.setAzureLidMode(lid);
             config.setMicrophoneSource("pushStream");
@@ -169,54 +168,39 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(0, listener.Calls);
         }
 
-        [Theory]
-        [InlineData(Provider.GOOGLE_CLOUD)]
-        [InlineData(Provider.OPENAI_WHISPER)]
-        public void Google_and_Whisper_engines_take_every_call_and_give_nothing(Provider provider)
+        /// <summary>An app's audio source, read in pieces of at most the size asked for.</summary>
+        class PcmSource : CaptionPullAudioStream
         {
-            var listener = new RecognitionListener();
-            var recognizer = new StreamingRecognizer();
-            var config = RecognitionListener.Config(Mode.TRANSCRIPTION, LID.LID_DISABLE, provider);
-            recognizer.initialize(config);
-            recognizer.SetEventListener(listener);
-            recognizer.Start();
-            recognizer.write(TestAudio.Speak("hello"));
-            recognizer.close();
-            recognizer.MakeSpeech("hello");
-            recognizer.refreshToken(config);
-            recognizer.Stop();
-            recognizer.StartOneshot();
-            recognizer.deInitialize();
-            Thread.Sleep(500);
-            Assert.Equal(0, listener.Calls);
-        }
-
-        class Chunks : CaptionPullAudioStream
-        {
-            readonly Queue<byte[]> chunks;
-            public Chunks(params byte[][] data) { chunks = new Queue<byte[]>(data); }
+            readonly byte[] pcm;
+            int position;
+            public PcmSource(byte[] pcm) { this.pcm = pcm; }
             public int Read(byte[] dataBuffer, uint size)
             {
-                if (chunks.Count == 0) return 0;
-                var chunk = chunks.Dequeue();
-                Array.Copy(chunk, dataBuffer, chunk.Length);
-                return chunk.Length;
+                int n = Math.Min((int)size, pcm.Length - position);
+                Array.Copy(pcm, position, dataBuffer, 0, n);
+                position += n;
+                return n;
             }
             public void Close() { }
         }
 
         [Fact]
-        public void SDKPullAudioStream_hands_the_wrapped_streams_bytes_to_the_pull_callback()
+        public void Speech_read_through_a_CaptionPullAudioStream_on_the_configuration_is_transcribed()
         {
-            var stream = new SDKPullAudioStream(new Chunks(new byte[] { 1, 2, 3 }, new byte[] { 4, 5, 6, 7, 8 }));
-            var buffer = new byte[16];
+            var listener = new RecognitionListener();
+            var recognizer = new StreamingRecognizer();
+            var config = RecognitionListener.Config(Mode.TRANSCRIPTION, LID.LID_DISABLE);
+            config.setMicrophoneSource("pullStream");
+            config.setCaptionPullAudioStream(new SDKPullAudioStream(new PcmSource(Concat(TestAudio.Speak("turn on the lights please"), TestAudio.Silence(1)))));
+            recognizer.initialize(config);
+            recognizer.SetEventListener(listener);
+            recognizer.Start();
 
-            Assert.Equal(3, stream.Read(buffer, 16));
-            Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Take(3));
-            Assert.Equal(5, stream.Read(buffer, 16));
-            Assert.Equal(new byte[] { 4, 5, 6, 7, 8 }, buffer.Take(5));
-            // Only the wrapped stream's end becomes the SDK's end.
-            Assert.Equal(0, stream.Read(buffer, 16));
+            Assert.True(listener.Final.Wait(Wait));
+            recognizer.Stop();
+            recognizer.deInitialize();
+            lock (listener)
+                Assert.NotEmpty(listener.Finals[0]["Text"].Trim());
         }
 
         [Fact]

@@ -50,6 +50,10 @@ namespace BRARIBEX.Speech.Tests
                     Assert.False(string.IsNullOrEmpty(final.text));
                     Assert.False(string.IsNullOrEmpty(final.translation["es"]));
                     Assert.Equal("TranslatedSpeech", final.resultReason);
+                    // the caller's user, and the local time with its offset, on partial and final captions
+                    Assert.All(captions, c => Assert.Equal(("user", "name"), (c.uid, c.userName)));
+                    Assert.All(captions, c => Assert.Equal(TimeZoneInfo.Local.GetUtcOffset(DateTime.Now), DateTimeOffset.Parse(c.clientTs).Offset));
+                    Assert.Matches("[+-][0-9]{2}:[0-9]{2}$", final.clientTs);
                 }
                 lock (audio)
                     Assert.InRange(audio[0].Length / 32000.0, 0.3, 10.0);

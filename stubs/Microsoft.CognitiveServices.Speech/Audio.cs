@@ -1,7 +1,7 @@
 // Stand-in for the Speech SDK's audio input (Microsoft.CognitiveServices.Speech.Audio): push streams,
-// the pull-stream callback, and the default microphone, a device that can't be had here, replaced by
-// a plain input fed from the WAV file named by the environment variable SPEECH_MIC_WAV (silence
-// without one). All audio is 16 kHz 16-bit mono PCM.
+// pull streams read through the app's callback, and the default microphone, a device that can't be
+// had here, replaced by a plain input fed from the WAV file named by the environment variable
+// SPEECH_MIC_WAV (silence without one). All audio is 16 kHz 16-bit mono PCM.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -30,6 +30,11 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         public static PushAudioInputStream CreatePushStream()
         {
             return new PushAudioInputStream();
+        }
+
+        public static PullAudioInputStream CreatePullStream(PullAudioInputStreamCallback callback)
+        {
+            return new PullAudioInputStream(callback);
         }
 
         /// <summary>
@@ -93,11 +98,17 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         }
     }
 
+    /// <summary>Reads through the app's callback, which blocks until it has data; 0 ends the stream.</summary>
     public class PullAudioInputStream : AudioInputStream
     {
-        private PullAudioInputStream() { }
+        private readonly PullAudioInputStreamCallback callback;
 
-        internal override int Read(byte[] buffer, int timeoutMs) => 0;
+        internal PullAudioInputStream(PullAudioInputStreamCallback callback)
+        {
+            this.callback = callback;
+        }
+
+        internal override int Read(byte[] buffer, int timeoutMs) => Math.Max(0, callback.Read(buffer, (uint)buffer.Length));
     }
 
     /// <summary>The app's side of a pull stream: Read fills dataBuffer and returns the count, 0 at the end.</summary>
