@@ -1,8 +1,9 @@
 // The host's part for ScenePreview: a container, the sample model at quality level 1, a few frames of the
 // engine stand-in's player loop, and the draw calls the stand-in recorded in the last frame.
 // Then the host's part for the occlusion culling: a camera, a game object with StreamControllerImplementation
-// on the sample model, a few hundred frames, each part shown or hidden; the camera moves behind the shed, and
-// after more frames the parts are printed again.
+// on the sample model with its bounding-box-only config on, a few hundred frames, each part shown or hidden,
+// with its render data and collider (the shed, hidden long enough, is released and stands in with its box);
+// the camera moves behind the shed, and after more frames the parts are printed again.
 using System;
 using System.IO;
 using System.Linq;
@@ -37,6 +38,7 @@ var streamed = new GameObject("Streamed model");
 var controller = streamed.AddComponent<StreamControllerImplementation>();
 controller.url = url;
 controller.viewerCamera = camera;
+controller.boundingBoxOnlyConfig = new StreamControllerImplementation.BoundingBoxOnlyConfig { useBboxOnlyPartitions = true, bboxOnlyPartitionPadding = 0.25f };
 // The model's parts appear under the controller once it has loaded.
 bool streamedIn = PlayerLoop.RunFramesUntil(() => streamed.transform.childCount > 0, 3000);
 PlayerLoop.RunFramesUntil(() => false, 300);
@@ -53,7 +55,9 @@ void PrintParts(string title)
     Console.WriteLine($"Frame {Time.frameCount}: {title}");
     foreach (var part in streamed.GetComponentsInChildren<MeshRenderer>())
     {
-        Console.WriteLine($"  {part.gameObject.name,-6} {(part.enabled ? "shown " : "hidden")}  renderer {(part.enabled ? "on " : "off")}  shadows {part.shadowCastingMode}");
+        var collider = part.GetComponent<MeshCollider>();
+        string renderData = part.GetComponent<MeshFilter>().sharedMesh != null ? "loaded  " : "released";
+        Console.WriteLine($"  {part.gameObject.name,-6} {(part.enabled ? "shown " : "hidden")}  renderer {(part.enabled ? "on " : "off")}  shadows {part.shadowCastingMode,-11}  render data {renderData}  collider {(collider == null ? "none" : collider.sharedMesh.name)}");
     }
 }
 

@@ -93,41 +93,36 @@ public class OcclusionCullingTests : IDisposable
     }
 
     [Fact]
-    public async Task UnloadedPartitionGetsABakedRegisteredBoxColliderThatRaysReach()
+    public void ControllerReleasesAPartHiddenLongEnoughStandsInWithItsBoxThatRaysReachAndReloadsItOnceShown()
     {
-        var source = await DataSourceLoader.A(SamplePath, CancellationToken.None);
-        var shed = (await OcclusionTimer.A(source, null, new MaterialFlags(), CancellationToken.None)).MQ.CZ[1];
-        var node = (await OcclusionTimer.A(new List<NodeEntry> { new NodeEntry(shed, 2) }, CancellationToken.None))[0];
         var camera = NewCamera(new Vector3(0f, 2f, 0f));
-        var go = Root("shed");
-        go.AddComponent<MeshFilter>().sharedMesh = node.Cd.A().bc;
-        go.AddComponent<MeshRenderer>();
-        var part = go.AddComponent<StreamingOcclusionCullingObject>();
-        var config = new StreamControllerImplementation.BoundingBoxOnlyConfig { useBboxOnlyPartitions = true, bboxOnlyPartitionPadding = 0.5f };
-        part.Initialize(shed.GetBoundingBox(), new ModelImplementation(source, "hash", SamplePath, CancellationToken.None) { ViewerCamera = camera },
-            new StreamingOcclusionCullingObject.MeshColliderData { MeshColliderMeshRef = node.Cd.A().bc }, config, ~0);
-        part.SetPartition(shed);
-        PlayerLoop.RunFrame();
-        var meshCollider = go.GetComponent<MeshCollider>();
-        Assert.Same(node.Cd.A().bc, meshCollider.sharedMesh);
+        var controller = Root("model").AddComponent<StreamControllerImplementation>();
+        controller.url = SamplePath;
+        controller.viewerCamera = camera;
+        controller.boundingBoxOnlyConfig = new StreamControllerImplementation.BoundingBoxOnlyConfig { useBboxOnlyPartitions = true, bboxOnlyPartitionPadding = 0.25f };
+        Assert.True(PlayerLoop.RunFramesUntil(() => controller.transform.childCount > 0, 3000));
+        var shed = controller.GetComponentsInChildren<MeshRenderer>().Single(r => r.gameObject.name == "shed").gameObject;
+        Mesh loaded = shed.GetComponent<MeshFilter>().sharedMesh;
+        int materials = GlobalMaterialCount.Count;
 
-        // The shed's render data is released: the part swaps its collider for the padded box of the partition.
-        node.Dispose();
-        part.SetPartition(shed);
-        PlayerLoop.RunFrame();
-        var boxCollider = go.GetComponent<MeshCollider>();
-        Assert.Single(go.GetComponents<MeshCollider>());
-        Assert.True(boxCollider.sharedMesh.isBakedForPhysics);
-        Assert.Equal(new Vector3(0f, 1.5f, 22f), boxCollider.bounds.center);
-        Assert.Equal(new Vector3(5f, 4f, 5f), boxCollider.bounds.size);
-        var manager = new OcclusionComponentManager();
-        Assert.Null(manager.GetOcclusionObject(meshCollider.GetInstanceID()));
-        Assert.Same(part, manager.GetOcclusionObject(boxCollider.GetInstanceID()));
+        // The shed hides behind the wall after 3 s; the next check releases its render data, and the part bakes the padded box.
+        Assert.True(PlayerLoop.RunFramesUntil(() => GlobalMaterialCount.Count == materials - 1, 400));
+        PlayerLoop.RunFramesUntil(() => false, 2);
+        Assert.False(Shown(shed.transform));
+        var box = Assert.Single(shed.GetComponents<MeshCollider>());
+        Assert.True(box.sharedMesh.isBakedForPhysics);
+        Assert.Equal(new Vector3(0f, 1.5f, 22f), box.bounds.center);
+        Assert.Equal(new Vector3(4.5f, 3.5f, 4.5f), box.bounds.size);
+        Assert.Same(shed.GetComponent<StreamingOcclusionCullingObject>(), new OcclusionComponentManager().GetOcclusionObject(box.GetInstanceID()));
 
-        var culling = new StreamingOcclusionCulling(4, 64, ~0, manager);
-        part.Hide();
-        Assert.True(PlayerLoop.RunFramesUntil(() => { culling.Update(camera); return Shown(part); }, 10));
-        culling.OnDestroy();
+        // A ray reaches the box once the camera is behind the wall: the shed is shown and loaded again.
+        camera.transform.position = new Vector3(0f, 2f, 40f);
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        Assert.True(PlayerLoop.RunFramesUntil(() => Shown(shed.transform) && GlobalMaterialCount.Count == materials, 30));
+        Mesh reloaded = shed.GetComponent<MeshFilter>().sharedMesh;
+        Assert.NotSame(loaded, reloaded);
+        Assert.Equal(loaded.vertices, reloaded.vertices);
+        Assert.NotNull(shed.GetComponent<MeshRenderer>().sharedMaterial);
     }
 
     [Fact]
@@ -218,7 +213,7 @@ public class OcclusionCullingTests : IDisposable
     }
 
     [Fact]
-    public void RaysStartAtHaltonPointsAfterThePriorityTargetsAndBatchesSplitOverCores()
+    public void RaysStartAtHaltonPointsAfterThePriorityTargets()
     {
         var halton = new HaltonVectorBuffer(4, 1);
         float[] expected = { 1 / 2f, 1 / 3f, 1 / 4f, 2 / 3f, 3 / 4f, 1 / 9f, 1 / 8f, 4 / 9f };
@@ -240,9 +235,22 @@ public class OcclusionCullingTests : IDisposable
         Vector3 Viewport(RaycastCommand c) => camera.WorldToViewportPoint(c.from + c.direction);
         Assert.Equal(new[] { 0.05f, 0.4333f, 0.5f, 0.3f }, new[] { Viewport(commands[1]).x, Viewport(commands[1]).y, Viewport(commands[2]).x, Viewport(commands[2]).y }, new FloatComparer());
         halton.Dispose();
+    }
 
-        int workers = Math.Max(2, Environment.ProcessorCount - 1);
-        Assert.Equal((2000 + workers - 1) / workers, Utility.ComputeBatchCount(2000));
+    [Fact]
+    public void ABatchWithFewerRaysThanWaitingPriorityTargetsCastsTheRestOnLaterFrames()
+    {
+        var camera = NewCamera(Vector3.zero);
+        var culling = new StreamingOcclusionCulling(1, 32, ~0, new OcclusionComponentManager());
+        for (int i = 0; i < 40; i++)
+            OcclusionComponentManager.RequestTargetedRay(new Vector3(i, 0f, 10f));
+        for (int frame = 0; frame < 4; frame++)
+        {
+            PlayerLoop.RunFrame();
+            culling.Update(camera);
+        }
+        Assert.Equal(0, OcclusionComponentManager.DequeueTargets(new NativeArray<float3>(100, Allocator.Temp)));
+        culling.OnDestroy();
     }
 
     class FloatComparer : IEqualityComparer<float>

@@ -10,7 +10,8 @@ namespace Valsafen
     /// <summary>
     /// Streams a model into the scene: loads it from url, gives each loaded part a game object under this one
     /// with its renderer, a collider baked from its mesh and a StreamingOcclusionCullingObject, and runs the
-    /// occlusion culling for viewerCamera every frame.
+    /// occlusion culling for viewerCamera every frame. With boundingBoxOnlyConfig on, the render data of
+    /// parts that stay hidden is released, each standing in with its box, and loaded again once shown.
     /// </summary>
     public class StreamControllerImplementation : MonoBehaviour
     {
@@ -24,9 +25,10 @@ namespace Valsafen
             public float bboxOnlyPartitionPadding;
         }
 
-        [SerializeField]
-        private BoundingBoxOnlyConfig boundingBoxOnlyConfig;
+        /// <summary>Frames between two checks for hidden parts whose render data can be released.</summary>
+        private const int ReleaseCheckInterval = 30;
 
+        public BoundingBoxOnlyConfig boundingBoxOnlyConfig;
         public string url;
         public Camera viewerCamera;
         public int timeSlicing = 4;
@@ -35,6 +37,11 @@ namespace Valsafen
 
         private ModelImplementation model;
         private List<RenderNode> parts;
+        private readonly List<OcclusionCell> cells = new List<OcclusionCell>();
+        private readonly List<StreamingOcclusionCullingObject> occlusionObjects = new List<StreamingOcclusionCullingObject>();
+        private readonly HashSet<OcclusionCell> reloading = new HashSet<OcclusionCell>();
+        private readonly FrameGate releaseGate = new FrameGate(new TimeSource(), ReleaseCheckInterval);
+        private readonly UnloadThrottle unloadThrottle = new UnloadThrottle(new TimeSource());
         private StreamingOcclusionCulling culling;
         private Camera lastCamera;
 
@@ -43,10 +50,9 @@ namespace Valsafen
             var dataSource = await DataSourceLoader.A(this.url, CancellationToken.None);
             this.model = new ModelImplementation(dataSource, null, this.url, CancellationToken.None) { ViewerCamera = this.viewerCamera };
             var tree = await OcclusionTimer.A(dataSource, this.model, new MaterialFlags { normals = NormalsMode.OriginalVertexNormals }, CancellationToken.None);
-            var cells = new List<OcclusionCell>();
-            OcclusionTimer.A(tree.MQ, cells);
+            OcclusionTimer.A(tree.MQ, this.cells);
             var entries = new List<NodeEntry>();
-            foreach (var cell in cells)
+            foreach (var cell in this.cells)
             {
                 entries.Add(new NodeEntry(cell, cell.E()));
             }
@@ -54,7 +60,7 @@ namespace Valsafen
             this.parts = await OcclusionTimer.A(entries, CancellationToken.None);
             for (int i = 0; i < this.parts.Count; i++)
             {
-                this.AddPart(cells[i], this.parts[i]);
+                this.AddPart(this.cells[i], this.parts[i]);
             }
 
             this.culling = new StreamingOcclusionCulling(this.timeSlicing, this.raysPerFrame, this.occlusionMask, new OcclusionComponentManager());
@@ -65,9 +71,9 @@ namespace Valsafen
             var part = new GameObject(cell.Name);
             part.transform.SetParent(this.transform, false);
             cell.RootObject = part;
-            Mesh mesh = node.Ce == null ? node.Cd.A().bc : Combine(node.Cd.A().bc, node.Ce.A());
-            part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            part.AddComponent<MeshRenderer>().sharedMaterial = node.CE.A();
+            part.AddComponent<MeshFilter>();
+            part.AddComponent<MeshRenderer>();
+            Mesh mesh = SetRenderData(part, node);
 
             // The part adds its MeshCollider once the bake is done.
             var colliderData = new StreamingOcclusionCullingObject.MeshColliderData
@@ -78,6 +84,57 @@ namespace Valsafen
             var occlusionObject = part.AddComponent<StreamingOcclusionCullingObject>();
             occlusionObject.Initialize(cell.GetBoundingBox(), this.model, colliderData, this.boundingBoxOnlyConfig, this.occlusionMask);
             occlusionObject.SetPartition(cell);
+            this.occlusionObjects.Add(occlusionObject);
+        }
+
+        /// <summary>Gives the part's renderer the node's mesh and material; returns the mesh.</summary>
+        private static Mesh SetRenderData(GameObject part, RenderNode node)
+        {
+            Mesh mesh = node.Ce == null ? node.Cd.A().bc : Combine(node.Cd.A().bc, node.Ce.A());
+            part.GetComponent<MeshFilter>().sharedMesh = mesh;
+            part.GetComponent<MeshRenderer>().sharedMaterial = node.CE.A();
+            return mesh;
+        }
+
+        /// <summary>
+        /// On every ReleaseCheckInterval-th frame, releases the render data of each loaded part that is hidden and
+        /// whose partition can stand in with its box: SetPartition then gives the part its padded box collider.
+        /// Every frame, a released part that is shown again is loaded again.
+        /// </summary>
+        private void UpdateRenderData()
+        {
+            bool check = this.releaseGate.ShouldUpdate();
+            bool released = false;
+            for (int i = 0; i < this.cells.Count; i++)
+            {
+                OcclusionCell cell = this.cells[i];
+                if (check && cell.IsLoaded() && cell.IsOccluded() && this.boundingBoxOnlyConfig.useBboxOnlyPartitions && cell.CanUseBoundingBoxOnly())
+                {
+                    this.parts[i].Dispose();
+                    this.occlusionObjects[i].SetPartition(cell);
+                    released = true;
+                }
+                else if (!cell.IsLoaded() && !cell.IsOccluded() && this.reloading.Add(cell))
+                {
+                    this.Reload(i);
+                }
+            }
+
+            if (check)
+            {
+                this.unloadThrottle.TryUnloadAssets(released);
+            }
+        }
+
+        /// <summary>Loads a released part again, as Start loads the parts, and hands it to its culling object as loaded.</summary>
+        private async void Reload(int index)
+        {
+            OcclusionCell cell = this.cells[index];
+            var nodes = await OcclusionTimer.A(new List<NodeEntry> { new NodeEntry(cell, cell.E()) }, CancellationToken.None);
+            this.parts[index] = nodes[0];
+            SetRenderData(cell.RootObject, nodes[0]);
+            this.occlusionObjects[index].SetPartition(cell);
+            this.reloading.Remove(cell);
         }
 
         /// <summary>One mesh holding a copy of the mesh at each instance, for the renderer and collider of an instanced part.</summary>
@@ -120,6 +177,7 @@ namespace Valsafen
             }
 
             this.culling.Update(this.viewerCamera);
+            this.UpdateRenderData();
         }
 
         private void OnDestroy()

@@ -8,10 +8,12 @@ namespace Valsafen
     }
 
     /// <summary>
-    /// The clock of the throttles: the engine's time in seconds.
+    /// The clock of the throttles: the engine's time in seconds and its frame count.
     /// </summary>
-    public class TimeSource
+    public class TimeSource : IFrameProvider
     {
+        public int FrameCount => Time.frameCount;
+
         public virtual double GetTime()
         {
             return Time.time;

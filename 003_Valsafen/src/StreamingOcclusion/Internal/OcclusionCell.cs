@@ -81,6 +81,12 @@ namespace StreamingOcclusion.Internal
             this.occluded = isOccluded;
         }
 
+        /// <summary>True while the cell's part is hidden by the occlusion culling.</summary>
+        public bool IsOccluded()
+        {
+            return this.occluded;
+        }
+
         /// <summary>
         /// A closed box mesh over the cell's box, grown by padding on every side; in model space when
         /// inModelSpace is set, otherwise centred on the origin.
