@@ -488,9 +488,9 @@ namespace BRARIBEX.Speech
         {
             // Blocks the caller until synthesis begins; .Result wraps SDK failures in
             // AggregateException. startSynthesis() must have run, or mSpeechSynthesizer is null.
-            var result = mSpeechSynthesizer.StartSpeakingTextAsync(text).Result;
+            using var result = mSpeechSynthesizer.StartSpeakingTextAsync(text).Result;
             // Reads audio as it arrives. ReadData returns 0 only when the stream has no more data.
-            var stream = AudioDataStream.FromResult(result);
+            using var stream = AudioDataStream.FromResult(result);
             using (var memoryStream = new MemoryStream())
             {
                 // 16000 bytes holds 0.5 s of the 32000 bytes-per-second PCM, so each read takes at
@@ -572,12 +572,14 @@ namespace BRARIBEX.Speech
             UnityLog.LogInfo("stopSynthesis");
             if (mSpeechSynthesizer != null)
             {
-                // The synthesizer is disposed only after the stop has finished. mConnection is
-                // assumed to exist, since startSynthesis() always creates both.
+                // The synthesizer is disposed only after the stop has finished, and after its
+                // connection. mConnection is assumed to exist, since startSynthesis() always
+                // creates both.
                 await mSpeechSynthesizer.StopSpeakingAsync().ConfigureAwait(false);
+                mConnection.Close();
+                mConnection.Dispose();
                 mSpeechSynthesizer.Dispose();
                 mSpeechSynthesizer = null;
-                mConnection.Close();
             }
         }
 
@@ -588,8 +590,10 @@ namespace BRARIBEX.Speech
         {
             UnityLog.LogInfo("stopTranslation");
             // Taken into a local so the await and the detaching below all act on the recognizer
-            // that was running. The field itself is neither cleared nor reassigned here.
+            // that was running. The field is cleared, so refreshToken() never reaches the
+            // recognizer disposed below.
             TranslationRecognizer tmpRecognizer = mTranslationRecognizer;
+            mTranslationRecognizer = null;
             if (tmpRecognizer != null)
             {
                 // Stopping first means the handlers can still catch the last Recognized and
@@ -610,8 +614,9 @@ namespace BRARIBEX.Speech
         private async void stopTranscription()
         {
             UnityLog.LogInfo("stopTranscription");
-            // Same pattern as stopTranslation: capture, stop, detach, then dispose.
+            // Same pattern as stopTranslation: capture and clear, stop, detach, then dispose.
             SpeechRecognizer tmpRecognizer = mSpeechRecognizer;
+            mSpeechRecognizer = null;
             if (tmpRecognizer != null)
             {
                 await tmpRecognizer.StopContinuousRecognitionAsync().ConfigureAwait(false);

@@ -147,9 +147,17 @@ namespace BRARIBEX.Speech
         static meetingStatusListener meetingStatusEvent;
         static errorEventListener errorEvent;
 
-        static onConnectListener connectEvent;
-        static onDisconnectListener disconnectEvent;
-        static onConnectErrorListener connectErrorEvent;
+        // The native client keeps these callbacks, so the delegates are held here for the
+        // life of the process instead of being collected.
+        static onConnectListener connectEvent = onConnectEvent;
+        static onDisconnectListener disconnectEvent = onDisconnectEvent;
+        static onConnectErrorListener connectErrorEvent = onConnectErrorEvent;
+        static eventListener notifyCaptionStatusEvent = onNotifyCaptionStatusEvent;
+        static eventListener notifyLocalesEvent = onNotifyLocalesEvent;
+        static eventListener notifyCaptionEvent = onNotifyCaptionEvent;
+        static eventListener notifyMeetingStatusEvent = onNotifyMeetingStatusEvent;
+        static eventListener notifySpeechServiceStatusEvent = onNotifySpeechServiceStatusEvent;
+        static eventListener notifySpeechServiceErrorEvent = onNotifySpeechServiceErrorEvent;
 
         static private bool cloudSS = false;
         static private object lockObj = new object();
@@ -281,10 +289,16 @@ namespace BRARIBEX.Speech
             UnityLog.LogInfo("init - server/country " + serverUrl + "/" + captionCountryCode);
             captionUserId = uid;
             captionUserName = userName;
+            // A client left by an earlier init, such as one whose connect failed, is released
+            // before it is replaced.
+            if (caClient != IntPtr.Zero)
+            {
+                CAC_releaseCaptionAIClient(caClient);
+            }
             caClient = CAC_createCaptionAIClient();
-            CAC_setOnConnectedCb(caClient, onConnectEvent);
-            CAC_setOnDisonnectedCb(caClient, onDisconnectEvent);
-            CAC_setOnConnectErrorCb(caClient, onConnectErrorEvent);
+            CAC_setOnConnectedCb(caClient, connectEvent);
+            CAC_setOnDisonnectedCb(caClient, disconnectEvent);
+            CAC_setOnConnectErrorCb(caClient, connectErrorEvent);
 
            
             int ret;
@@ -313,14 +327,17 @@ namespace BRARIBEX.Speech
             // Pins this instance so native callbacks can recover it from thisPtr, as
             // onNotifyMeetingStatusEvent does. deInit frees the handle; until then the instance is
             // never garbage collected, so the finalizer will not run.
-            gcHandle = GCHandle.Alloc(this);
+            if (!gcHandle.IsAllocated)
+            {
+                gcHandle = GCHandle.Alloc(this);
+            }
             IntPtr thisPtr = GCHandle.ToIntPtr(gcHandle);
-            CAC_registerEventCb(caClient, "notifyCaptionStatus", onNotifyCaptionStatusEvent, thisPtr);
-            CAC_registerEventCb(caClient, "notifyLocales", onNotifyLocalesEvent, thisPtr);
-            CAC_registerEventCb(caClient, "notifyCaption", onNotifyCaptionEvent, thisPtr);
-            CAC_registerEventCb(caClient, "notifyMeetingStatus", onNotifyMeetingStatusEvent, thisPtr);
-            CAC_registerEventCb(caClient, "notifySpeechServiceStatus", onNotifySpeechServiceStatusEvent, thisPtr);
-            CAC_registerEventCb(caClient, "notifySpeechServiceError", onNotifySpeechServiceErrorEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifyCaptionStatus", notifyCaptionStatusEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifyLocales", notifyLocalesEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifyCaption", notifyCaptionEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifyMeetingStatus", notifyMeetingStatusEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifySpeechServiceStatus", notifySpeechServiceStatusEvent, thisPtr);
+            CAC_registerEventCb(caClient, "notifySpeechServiceError", notifySpeechServiceErrorEvent, thisPtr);
             if (properties.checkProperty("silenceDetector", "enable"))
             {
                 UnityLog.LogDebug("init - initial remind watchdog");
@@ -409,9 +426,16 @@ namespace BRARIBEX.Speech
             roomCaptionStatus = Int32.Parse(data);
             if (micStatus == MicStatus.UNMUTE)
             {
-                if (roomCaptionStatus == 1)
+                // Local VAD starts STT at the next speech; without it nothing else would.
+                CaptionAIManager instance = (CaptionAIManager)GCHandle.FromIntPtr(thisPtr).Target;
+                if (roomCaptionStatus == 1 && instance.vadStatus == true && instance.CloudVADEnabled == false)
                 {
                     UnityLog.LogDebug("onNotifyCaptionStatusEvent - STT_start (skip)");
+                }
+                else if (roomCaptionStatus == 1)
+                {
+                    UnityLog.LogInfo("onNotifyCaptionStatusEvent - STT_Start");
+                    STT_Start();
                 }
                 else
                 {
@@ -622,6 +646,13 @@ namespace BRARIBEX.Speech
         public int deInit(){
             UnityLog.LogInfo("deInit");
 
+            // A VAD thread still running from a room that was not left is stopped first.
+            lock (this)
+            {
+                Vadcts?.Cancel();
+                vadThread?.Join();
+                vadThread = null;
+            }
             STT_deinitialize();
             CAC_unregisterEventCb(caClient, "notifyCaptionStatus");
             CAC_unregisterEventCb(caClient, "notifyLocales");
@@ -676,9 +707,9 @@ namespace BRARIBEX.Speech
         }
 
         /// <summary>
-        /// Not taken under lockObj, unlike STT_Start, because updateSSConfiguration calls it while
-        /// already holding that lock. Both watchdogs are paused so no reminder fires while STT is
-        /// stopped.
+        /// Guarded by lockObj like STT_Start; the lock is reentrant, so updateSSConfiguration may
+        /// call it while already holding that lock. Both watchdogs are paused so no reminder fires
+        /// while STT is stopped.
         /// </summary>
         static void STT_Stop()
         {
@@ -686,16 +717,19 @@ namespace BRARIBEX.Speech
 
             if (!cloudSS)
             {
-                if (streamingRecognizer != null && isSTTStarted == true)
+                lock (lockObj)
                 {
-                    streamingRecognizer.Stop();
-                    isSTTStarted = false;
-                    if (sttStatusEvent != null)
+                    if (streamingRecognizer != null && isSTTStarted == true)
                     {
-                        sttStatusEvent(SttStatus.STOP);
+                        streamingRecognizer.Stop();
+                        isSTTStarted = false;
+                        if (sttStatusEvent != null)
+                        {
+                            sttStatusEvent(SttStatus.STOP);
+                        }
+                        remindWatchdog?.pause();
+                        stopSTTWatchdog?.pause();
                     }
-                    remindWatchdog?.pause();
-                    stopSTTWatchdog?.pause();
                 }
             }
 
@@ -1039,7 +1073,8 @@ namespace BRARIBEX.Speech
         }
 
         /// <summary>
-        /// Unmuting does not start STT. The next detected speech frame starts it in processSpeech.
+        /// With local VAD, unmuting does not start STT: the next detected speech frame starts it in
+        /// processSpeech. Without it, unmuting starts STT while the room has captions on.
         /// </summary>
         public void unMuteMicrophone(){
             micStatus = MicStatus.UNMUTE;
@@ -1050,9 +1085,14 @@ namespace BRARIBEX.Speech
                 updateCloudSSStatus();
             }
 
-            if (roomCaptionStatus == 1)
+            if (roomCaptionStatus == 1 && (vadStatus == true) && (CloudVADEnabled == false))
             {
                 UnityLog.LogDebug("unMuteMicrophone - CaptionStatus is ENABLE, start STT (skip)");
+            }
+            else if (roomCaptionStatus == 1)
+            {
+                UnityLog.LogInfo("unMuteMicrophone - CaptionStatus is ENABLE, start STT");
+                STT_Start();
             }
             else
             {
@@ -1180,10 +1220,8 @@ namespace BRARIBEX.Speech
                 {
                     return;
                 }
-                if (streamingRecognizer != null)
-                {
-                    streamingRecognizer.write(frame);
-                }
+                // Read once: a meeting status change may reload the recognizer meanwhile.
+                streamingRecognizer?.write(frame);
                 if (isSTTStarted == false)
                 {
                     UnityLog.LogInfo("processSpeech - STT control, speaking, STT stop -> start");
@@ -1491,10 +1529,11 @@ namespace BRARIBEX.Speech
                         else
                         {
                             // Without VAD, audio reaches the local recognizer only while STT is
-                            // started, so muting or stopping STT drops audio here.
-                            if (streamingRecognizer != null && isSTTStarted == true)
+                            // started, so muting or stopping STT drops audio here. The recognizer
+                            // is read once, since a meeting status change may reload it meanwhile.
+                            if (isSTTStarted == true)
                             {
-                                streamingRecognizer.write(data);
+                                streamingRecognizer?.write(data);
                             }
                         }
                     }

@@ -290,6 +290,8 @@ namespace BRARIBEX.Speech
 
         private void TTS_initialize()
         {
+            // A synthesizer from an earlier init is released first.
+            TTS_deinitialize();
             speechSynthesizer = new StreamingRecognizer();
             UnityLog.LogDebug(TAG + ": TTS_initialize SDK version " + speechSynthesizer.GetVersion());
             TTSspeechConfiguration.setSynthesisVoiceName(targetTTSVoiceName);
@@ -323,6 +325,8 @@ namespace BRARIBEX.Speech
         private void STT_initialize()
         {
 
+            // A recognizer from an earlier init is released first.
+            STT_deinitialize();
             streamingRecognizer = new StreamingRecognizer();
             UnityLog.LogDebug(TAG + ": STT_initialize SDK version " + streamingRecognizer.GetVersion());
             UnityLog.LogDebug(TAG + ": STT_initialize setTranslationSourceLanguage " + sourceSTTLocale);
@@ -352,6 +356,7 @@ namespace BRARIBEX.Speech
                 // Stop before deInitialize. Stop only acts in the Started state and otherwise just
                 // logs a warning.
                 streamingRecognizer.Stop();
+                isSTSTtarted = false;
                 streamingRecognizer.deInitialize();
                 streamingRecognizer = null;
             }

@@ -6,10 +6,10 @@ namespace BRARIBEX.Speech
     public class StreamingRecognizer : SuperRecognizer
     {
         /// <summary>
-        /// This hides SuperRecognizer.initialize rather than overriding it, so calling through a
-        /// SuperRecognizer reference skips initAudioStream.
+        /// Overrides SuperRecognizer.initialize, so calling through a SuperRecognizer reference
+        /// still runs initAudioStream.
         /// </summary>
-        public bool initialize(SpeechConfiguration speechConfiguration)
+        public override bool initialize(SpeechConfiguration speechConfiguration)
         {
             lock (lockObj)
             {
@@ -33,9 +33,9 @@ namespace BRARIBEX.Speech
                     }
                     else
                     {
-                        // speechEngine stays null after this warning, so the init call that
-                        // follows throws NullReferenceException.
+                        // Without an engine the state stays Uninitialized.
                         UnityLog.LogWarning("STT:StreamingRecognizer Unsupported provider : " + provider.ToString());
+                        return false;
                     }
                     speechEngine.init(speechConfiguration);
                     speechEngine.initAudioStream(speechConfiguration);
@@ -44,9 +44,9 @@ namespace BRARIBEX.Speech
                 else
                 {
                     UnityLog.LogWarning("STT:StreamingRecognizer initialize failed (state:" + state.ToString() + ")");
+                    return false;
                 }
             }
-            // Returns true even when the state check rejects the call.
             return true;
         }
 
@@ -69,9 +69,16 @@ namespace BRARIBEX.Speech
             lock (lockObj)
             {
                 UnityLog.LogInfo("close");
-                // Does not check the state. After deInitialize, speechEngine is null and this call
-                // throws.
-                speechEngine.closeStreamBuffer();
+                // Does not check the state. Before initialize or after deInitialize there is no
+                // engine, and the call only warns.
+                if (speechEngine != null)
+                {
+                    speechEngine.closeStreamBuffer();
+                }
+                else
+                {
+                    UnityLog.LogWarning("STT:StreamingRecognizer close failed (state:" + state.ToString() + ")");
+                }
             }
         }
     }

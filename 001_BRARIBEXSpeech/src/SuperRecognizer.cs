@@ -33,7 +33,7 @@ namespace BRARIBEX.Speech
             return SDKVersion;
         }
 
-        public bool initialize(SpeechConfiguration speechConfiguration)
+        public virtual bool initialize(SpeechConfiguration speechConfiguration)
         {
             lock (lockObj)
             {
@@ -57,9 +57,9 @@ namespace BRARIBEX.Speech
                     }
                     else
                     {
-                        // speechEngine stays null after this warning, so the init call that
-                        // follows throws NullReferenceException.
+                        // Without an engine the state stays Uninitialized.
                         UnityLog.LogWarning("STT:SuperRecognizer Unsupported provider : " + provider.ToString());
+                        return false;
                     }
                     speechEngine.init(speechConfiguration);
                     state = EngineState.Initialized;
@@ -67,9 +67,9 @@ namespace BRARIBEX.Speech
                 else
                 {
                     UnityLog.LogWarning("STT:SuperRecognizer initialize failed (state:" + state.ToString() + ")");
+                    return false;
                 }
             }
-            // Returns true even when the state check rejects the call.
             return true;
         }
 
@@ -181,9 +181,16 @@ namespace BRARIBEX.Speech
             lock (lockObj)
             {
                 UnityLog.LogInfo("STT:SuperRecognizer Making speech with parameter: " + text);
-                // Does not check the state. Before initialize or after deInitialize, speechEngine
-                // is null and this call throws.
-                speechEngine.makeSpeechAsync(text);
+                // Does not check the state. Before initialize or after deInitialize there is no
+                // engine, and the call only warns.
+                if (speechEngine != null)
+                {
+                    speechEngine.makeSpeechAsync(text);
+                }
+                else
+                {
+                    UnityLog.LogWarning("STT:SuperRecognizer MakeSpeech failed (state:" + state.ToString() + ")");
+                }
             }
         }
 
@@ -191,9 +198,16 @@ namespace BRARIBEX.Speech
         {
             lock(lockObj)
             {
-                // Does not check the state. Before initialize or after deInitialize, speechEngine
-                // is null and this call throws.
-                speechEngine.refreshToken(speechConfiguration);
+                // Does not check the state. Before initialize or after deInitialize there is no
+                // engine, and the call only warns.
+                if (speechEngine != null)
+                {
+                    speechEngine.refreshToken(speechConfiguration);
+                }
+                else
+                {
+                    UnityLog.LogWarning("STT:SuperRecognizer refreshToken failed (state:" + state.ToString() + ")");
+                }
             }
         }
     }

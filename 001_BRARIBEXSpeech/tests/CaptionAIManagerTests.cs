@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -107,7 +108,11 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(0, client.InitResult);
             Assert.Equal(0, client.Manager.joinRoom("room-a"));
             Assert.Equal(0, client.Manager.leaveRoom());
+            // deInit in a room stops the VAD thread that leaveRoom would have stopped.
+            Assert.Equal(0, client.Manager.joinRoom("room-a"));
+            var vadThread = (Thread)typeof(CaptionAIManager).GetField("vadThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(client.Manager);
             Assert.Equal(0, client.Manager.deInit());
+            Assert.False(vadThread.IsAlive);
             Assert.NotEqual(0, client.Manager.joinRoom("room-a"));
         }
 
@@ -167,11 +172,13 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(SttStatus.STOP, Client.Next(client.Stt));
         }
 
-        [Fact] // 9f
-        public void Muting_the_microphone_ends_the_utterance_in_cloud_mode()
+        [Theory] // 9f, without VAD: in cloud mode, and in SDK mode where unmuting starts STT again
+        [InlineData("enable")]
+        [InlineData("disable")]
+        public void Muting_the_microphone_ends_the_utterance(string cloudSS)
         {
-            using var client = new Client(vad: "disable");
-            client.Open("room-f");
+            using var client = new Client(cloudSS, vad: "disable");
+            client.Open("room-f-" + cloudSS);
             for (int i = 0; i < 2; i++)
             {
                 client.Write(Client.Speech);

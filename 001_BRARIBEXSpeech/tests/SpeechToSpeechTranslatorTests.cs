@@ -36,6 +36,10 @@ namespace BRARIBEX.Speech.Tests
         [Fact]
         public void English_speech_comes_back_as_spanish_captions_and_speech()
         {
+            // A deInit while translating ends that translation, so the next one starts afresh.
+            Init();
+            translator.startTranslation();
+            translator.deInit();
             Init();
             try
             {

@@ -75,6 +75,9 @@ namespace BRARIBEX.Speech.Tests
             recognizer.refreshToken(transcription);
             Assert.Equal("second", recognizer.Live.AuthorizationToken);
             recognizer.Stop();
+            // The stopped recognizer is disposed, so a later refresh must not reach it.
+            Assert.Null(recognizer.Live);
+            recognizer.refreshToken(config);
             recognizer.deInitialize();
         }
 

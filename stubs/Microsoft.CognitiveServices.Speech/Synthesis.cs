@@ -24,7 +24,7 @@ namespace Microsoft.CognitiveServices.Speech
         public SpeechSynthesisResult Result { get; }
     }
 
-    public class SpeechSynthesisResult
+    public class SpeechSynthesisResult : IDisposable
     {
         internal readonly SynthesisAudio Audio;
         internal CancellationReason CancellationReason;
@@ -41,6 +41,11 @@ namespace Microsoft.CognitiveServices.Speech
         public string ResultId { get; }
         public ResultReason Reason { get; }
         public PropertyCollection Properties { get; } = new PropertyCollection();
+
+        /// <summary>Holds nothing native here.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class SpeechSynthesisCancellationDetails
@@ -104,7 +109,7 @@ namespace Microsoft.CognitiveServices.Speech
         }
     }
 
-    public class AudioDataStream
+    public class AudioDataStream : IDisposable
     {
         private readonly SynthesisAudio audio;
         private long position;
@@ -126,6 +131,11 @@ namespace Microsoft.CognitiveServices.Speech
             position += count;
             return (uint)count;
         }
+
+        /// <summary>Holds nothing native here.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class ConnectionEventArgs : EventArgs
@@ -133,7 +143,7 @@ namespace Microsoft.CognitiveServices.Speech
     }
 
     /// <summary>The synthesizer's connection: nothing is reached, Open and Close only raise the events.</summary>
-    public sealed class Connection
+    public sealed class Connection : IDisposable
     {
         private bool open;
 
@@ -165,6 +175,11 @@ namespace Microsoft.CognitiveServices.Speech
                 open = value;
             }
             (value ? Connected : Disconnected)?.Invoke(this, new ConnectionEventArgs());
+        }
+
+        /// <summary>Holds nothing native here.</summary>
+        public void Dispose()
+        {
         }
     }
 
