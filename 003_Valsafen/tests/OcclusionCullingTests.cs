@@ -170,6 +170,9 @@ public class OcclusionCullingTests : IDisposable
         camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         PlayerLoop.RunFramesUntil(() => false, 60);
         Assert.False(Shown(part));
+
+        // A part of a model with no viewer camera counts as on screen, and hides without hits all the same.
+        Assert.InRange(FramesUntilHidden(Part(null, new Vector3(0f, 0f, 10f), 2f)), 180, 182);
     }
 
     [Fact]

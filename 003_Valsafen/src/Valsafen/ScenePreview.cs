@@ -103,8 +103,9 @@ namespace Valsafen {
 
             try {
                 gltfModelPrefabs = await OcclusionTimer.A(downLoadPrefabs, cancellationToken);
-            } catch (Exception) {
+            } catch (Exception e) {
                 gltfModelPrefabs?.ForEach(c => c.Dispose());
+                Debug.LogError(e);
             }
         }
 

@@ -94,8 +94,9 @@ namespace Valsafen
 
             oldestJobBatch.ScheduleRaycasts(camera);
 
-            // The timer advances by deltaTime scaled by the number of slices, because each screen
-            // sample is revisited only once per cycle.
+            // The timer is given the length of a full cycle, deltaTime scaled by the number of
+            // slices, because each screen sample is revisited only once per cycle. Objects still
+            // count their occlusion duration down by the unscaled deltaTime.
             OcclusionTimer.Advance(Time.deltaTime * this.timeSlicing);
         }
 

@@ -129,6 +129,11 @@ namespace Valsafen
 
         private void try_bbox_only_partition()
         {
+            // The box mesh of an earlier release goes with the collider that is replaced below.
+            if (bboxOcclusionMesh != null)
+            {
+                Destroy(bboxOcclusionMesh);
+            }
             bboxOcclusionMesh = parentPartition.CreateBoundingBoxMesh(true, boundingBoxOnlyConfig.bboxOnlyPartitionPadding);
             // If there is no mesh or no collider data, the collider is left unchanged.
             if (bboxOcclusionMesh == null || colliderData == null) return;
@@ -157,6 +162,11 @@ namespace Valsafen
         public void Start()
         {
             InitializeRenderers();
+        }
+
+        private void OnDestroy()
+        {
+            DisableRenderer();
         }
 
         #region Static Methods
@@ -206,8 +216,8 @@ namespace Valsafen
                 if (!colliderData.BakeMeshJobHandle.IsCompleted)
                 {
                     // While the bake is still running there is no collider for rays to hit, so the
-                    // timer is held full instead of letting the object hide.
-                    currentOcclusionDuration = maxOcclusionDuration;
+                    // timer is held at least full instead of letting the object hide.
+                    currentOcclusionDuration = Mathf.Max(currentOcclusionDuration, maxOcclusionDuration);
                     return;
                 }
 
@@ -232,10 +242,11 @@ namespace Valsafen
 
             bool visibleThisFrame = CheckOnScreen();
 
-            // Reset duration when object enters the frustum
+            // Reset duration when object enters the frustum; Max keeps a flat object's doubled
+            // first duration.
             if (visibleThisFrame && !hasFrustumHitState)
             {
-                currentOcclusionDuration = maxOcclusionDuration;
+                currentOcclusionDuration = Mathf.Max(currentOcclusionDuration, maxOcclusionDuration);
                 lastOcclusionDurationRemainder = 0.5f;
             }
             hasFrustumHitState = visibleThisFrame;
@@ -246,7 +257,8 @@ namespace Valsafen
                 return;
             }
 
-            if (boundsComputed)
+            // Without a viewer camera there is no distance to judge by.
+            if (boundsComputed && TrackedByCamera())
             {
                 // Objects that are tiny relative to their distance are shown without waiting for ray hits.
                 Vector3 cameraToCenter = streamingModel.ViewerCamera.transform.position - worldBounds.center;
