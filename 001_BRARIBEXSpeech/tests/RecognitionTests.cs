@@ -60,6 +60,21 @@ namespace BRARIBEX.Speech.Tests
 
         static byte[] Concat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
 
+        /// <summary>Runs the recognizer on config until its first final result, which must have text.</summary>
+        static void AssertFirstFinalHasText(SuperRecognizer recognizer, SpeechConfiguration config)
+        {
+            var listener = new RecognitionListener();
+            recognizer.initialize(config);
+            recognizer.SetEventListener(listener);
+            recognizer.Start();
+
+            Assert.True(listener.Final.Wait(Wait));
+            recognizer.Stop();
+            recognizer.deInitialize();
+            lock (listener)
+                Assert.NotEmpty(listener.Finals[0]["Text"].Trim());
+        }
+
         [Fact]
         public void Transcription_from_a_push_stream_gives_partials_and_a_final_result_placed_in_the_audio()
         {
@@ -99,19 +114,9 @@ namespace BRARIBEX.Speech.Tests
             Environment.SetEnvironmentVariable("SPEECH_MIC_WAV", wav);
             try
             {
-                var listener = new RecognitionListener();
-                var recognizer = new SuperRecognizer();
                 var config = RecognitionListener.Config(Mode.TRANSCRIPTION, LID.LID_DISABLE);
                 config.setMicrophoneSource("default");
-                recognizer.initialize(config);
-                recognizer.SetEventListener(listener);
-                recognizer.Start();
-
-                Assert.True(listener.Final.Wait(Wait));
-                recognizer.Stop();
-                recognizer.deInitialize();
-                lock (listener)
-                    Assert.NotEmpty(listener.Finals[0]["Text"].Trim());
+                AssertFirstFinalHasText(new SuperRecognizer(), config);
             }
             finally
             {
@@ -187,20 +192,11 @@ namespace BRARIBEX.Speech.Tests
         [Fact]
         public void Speech_read_through_a_CaptionPullAudioStream_on_the_configuration_is_transcribed()
         {
-            var listener = new RecognitionListener();
-            var recognizer = new StreamingRecognizer();
             var config = RecognitionListener.Config(Mode.TRANSCRIPTION, LID.LID_DISABLE);
             config.setMicrophoneSource("pullStream");
             config.setCaptionPullAudioStream(new SDKPullAudioStream(new PcmSource(Concat(TestAudio.Speak("turn on the lights please"), TestAudio.Silence(1)))));
-            recognizer.initialize(config);
-            recognizer.SetEventListener(listener);
-            recognizer.Start();
-
-            Assert.True(listener.Final.Wait(Wait));
-            recognizer.Stop();
-            recognizer.deInitialize();
-            lock (listener)
-                Assert.NotEmpty(listener.Finals[0]["Text"].Trim());
+            // Held as a SuperRecognizer: initialize still sets up the stream.
+            AssertFirstFinalHasText(new StreamingRecognizer(), config);
         }
 
         [Fact]
