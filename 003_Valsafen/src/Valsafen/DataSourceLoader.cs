@@ -18,7 +18,7 @@ namespace Valsafen
         /// <summary>
         /// Reads the model file the url names (a file path, or a file:// URL) asynchronously.
         /// </summary>
-        public static async Task<IDataSource> A(string url, CancellationToken cancellationToken)
+        public static async Task<IDataSource> LoadAsync(string url, CancellationToken cancellationToken)
         {
             string path = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile ? uri.LocalPath : url;
             string text = await File.ReadAllTextAsync(path, cancellationToken);

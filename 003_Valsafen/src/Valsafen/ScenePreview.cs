@@ -49,8 +49,8 @@ namespace Valsafen {
         List<OcclusionCell> FlattenModel(List<OcclusionCell> original) {
             var flattenedModel = new List<OcclusionCell>();
             foreach (var go in original) {
-                if (go.CZ.Count > 0) {
-                    flattenedModel.AddRange(go.CZ);
+                if (go.Children.Count > 0) {
+                    flattenedModel.AddRange(go.Children);
                 } else {
                     flattenedModel.Add(go);
                 }
@@ -80,29 +80,29 @@ namespace Valsafen {
                 normals = NormalsMode.OriginalVertexNormals,
             };
 
-            dataSource = await DataSourceLoader.A(url, cancellationToken);
+            dataSource = await DataSourceLoader.LoadAsync(url, cancellationToken);
             
-            var part = await OcclusionTimer.A(
+            var part = await OcclusionTimer.LoadTreeAsync(
                 dataSource,
                 new ModelImplementation(dataSource, hashCode, url, cancellationToken),
                 materialSettings,
                 cancellationToken
             );
 
-            modelRoot = part.MQ;
+            modelRoot = part.Root;
             
             var preload = new List<OcclusionCell>();
-            OcclusionTimer.A(modelRoot, preload);
+            OcclusionTimer.CollectCellsWithMeshes(modelRoot, preload);
             var downLoadPrefabs = new List<NodeEntry>();
             foreach (var loadReference in preload) {
-                // When CT is set the part keeps its own E() value; otherwise it is capped at
-                // qualityLevel, e.g. E()=3 with qualityLevel 1 loads at 1.
-                var quality = loadReference.CT ? loadReference.E() : Math.Min(loadReference.E(), qualityLevel);
+                // When KeepOwnQuality is set the part keeps its own quality level; otherwise it is
+                // capped at qualityLevel, e.g. quality 3 with qualityLevel 1 loads at 1.
+                var quality = loadReference.KeepOwnQuality ? loadReference.GetQuality() : Math.Min(loadReference.GetQuality(), qualityLevel);
                 downLoadPrefabs.Add(new NodeEntry(loadReference, quality, 0));
             }
 
             try {
-                gltfModelPrefabs = await OcclusionTimer.A(downLoadPrefabs, cancellationToken);
+                gltfModelPrefabs = await OcclusionTimer.LoadRenderNodesAsync(downLoadPrefabs, cancellationToken);
             } catch (Exception e) {
                 gltfModelPrefabs?.ForEach(c => c.Dispose());
                 Debug.LogError(e);
@@ -116,15 +116,15 @@ namespace Valsafen {
                 var localToWorld = instanceContainer.localToWorldMatrix;
 
                 foreach (var prefab in gltfModelPrefabs) {
-                    if (prefab.Ce != null) {
+                    if (prefab.Instances != null) {
                         // Graphics.DrawMeshInstanced takes at most 1023 matrices per call, so this
                         // chunk size stays under that limit; 1200 instances draw as 511, 511 and
                         // 178.
                         var stridePerDraw = 511;
-                        for (int i = 0; i < prefab.Ce.A().Length; i += stridePerDraw) {
-                            var currentChunkSize = Mathf.Min(stridePerDraw,  prefab.Ce.A().Length - i);
+                        for (int i = 0; i < prefab.Instances.Get().Length; i += stridePerDraw) {
+                            var currentChunkSize = Mathf.Min(stridePerDraw,  prefab.Instances.Get().Length - i);
                             var matrices = new System.ArraySegment<Matrix4x4>(
-                                prefab.Ce.A(), i, currentChunkSize
+                                prefab.Instances.Get(), i, currentChunkSize
                             ).ToList();
 
                             for (int j = 0; j < matrices.Count; j++) {
@@ -133,12 +133,12 @@ namespace Valsafen {
                                 // space.
                                 matrices[j] = localToWorld * matrices[j];
                             }
-                            var mat = prefab.CE.A();
+                            var mat = prefab.Material.Get();
                             mat.enableInstancing = true;
-                            Graphics.DrawMeshInstanced(prefab.Cd.A().bc, 0, mat, matrices);
+                            Graphics.DrawMeshInstanced(prefab.MeshSlot.Get().Mesh, 0, mat, matrices);
                         }
                     } else {
-                        Graphics.DrawMesh(prefab.Cd.A().bc, localToWorld, prefab.CE.A(), id);
+                        Graphics.DrawMesh(prefab.MeshSlot.Get().Mesh, localToWorld, prefab.Material.Get(), id);
                     }
                 }
             }

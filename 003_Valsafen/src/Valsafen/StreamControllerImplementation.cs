@@ -47,17 +47,17 @@ namespace Valsafen
 
         private async void Start()
         {
-            var dataSource = await DataSourceLoader.A(this.url, CancellationToken.None);
+            var dataSource = await DataSourceLoader.LoadAsync(this.url, CancellationToken.None);
             this.model = new ModelImplementation(dataSource, null, this.url, CancellationToken.None) { ViewerCamera = this.viewerCamera };
-            var tree = await OcclusionTimer.A(dataSource, this.model, new MaterialFlags { normals = NormalsMode.OriginalVertexNormals }, CancellationToken.None);
-            OcclusionTimer.A(tree.MQ, this.cells);
+            var tree = await OcclusionTimer.LoadTreeAsync(dataSource, this.model, new MaterialFlags { normals = NormalsMode.OriginalVertexNormals }, CancellationToken.None);
+            OcclusionTimer.CollectCellsWithMeshes(tree.Root, this.cells);
             var entries = new List<NodeEntry>();
             foreach (var cell in this.cells)
             {
-                entries.Add(new NodeEntry(cell, cell.E()));
+                entries.Add(new NodeEntry(cell, cell.GetQuality()));
             }
 
-            this.parts = await OcclusionTimer.A(entries, CancellationToken.None);
+            this.parts = await OcclusionTimer.LoadRenderNodesAsync(entries, CancellationToken.None);
             for (int i = 0; i < this.parts.Count; i++)
             {
                 this.AddPart(this.cells[i], this.parts[i]);
@@ -90,9 +90,9 @@ namespace Valsafen
         /// <summary>Gives the part's renderer the node's mesh and material; returns the mesh.</summary>
         private static Mesh SetRenderData(GameObject part, RenderNode node)
         {
-            Mesh mesh = node.Ce == null ? node.Cd.A().bc : Combine(node.Cd.A().bc, node.Ce.A());
+            Mesh mesh = node.Instances == null ? node.MeshSlot.Get().Mesh : Combine(node.MeshSlot.Get().Mesh, node.Instances.Get());
             part.GetComponent<MeshFilter>().sharedMesh = mesh;
-            part.GetComponent<MeshRenderer>().sharedMaterial = node.CE.A();
+            part.GetComponent<MeshRenderer>().sharedMaterial = node.Material.Get();
             return mesh;
         }
 
@@ -130,7 +130,7 @@ namespace Valsafen
         private async void Reload(int index)
         {
             OcclusionCell cell = this.cells[index];
-            var nodes = await OcclusionTimer.A(new List<NodeEntry> { new NodeEntry(cell, cell.E()) }, CancellationToken.None);
+            var nodes = await OcclusionTimer.LoadRenderNodesAsync(new List<NodeEntry> { new NodeEntry(cell, cell.GetQuality()) }, CancellationToken.None);
             this.parts[index] = nodes[0];
             SetRenderData(cell.RootObject, nodes[0]);
             this.occlusionObjects[index].SetPartition(cell);

@@ -15,11 +15,11 @@ namespace StreamingOcclusion.Internal
     {
         /// <summary>The child cells.</summary>
         [JsonProperty("children")]
-        public List<OcclusionCell> CZ = new List<OcclusionCell>();
+        public List<OcclusionCell> Children = new List<OcclusionCell>();
 
         /// <summary>Set when the cell loads at its own quality level, whatever cap the viewer sets.</summary>
         [JsonProperty("keepOwnQuality")]
-        public bool CT;
+        public bool KeepOwnQuality;
 
         /// <summary>The game object under which the cell's renderers live, set by whoever places the cell in a scene.</summary>
         public GameObject RootObject;
@@ -51,7 +51,7 @@ namespace StreamingOcclusion.Internal
         private bool occluded;
 
         /// <summary>The cell's quality level.</summary>
-        public int E()
+        public int GetQuality()
         {
             return this.quality;
         }

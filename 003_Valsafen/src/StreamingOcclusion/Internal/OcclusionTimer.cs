@@ -9,11 +9,11 @@ namespace StreamingOcclusion.Internal
     using Valsafen;
 
     /// <summary>
-    /// The tree of a loaded model; MQ is its root cell.
+    /// The tree of a loaded model; Root is its root cell.
     /// </summary>
     internal sealed class ModelTree
     {
-        public OcclusionCell MQ;
+        public OcclusionCell Root;
     }
 
     /// <summary>
@@ -45,18 +45,18 @@ namespace StreamingOcclusion.Internal
         /// <summary>
         /// Reads the cell tree from the data source's JSON; the flags apply when the cells' render data loads.
         /// </summary>
-        public static Task<ModelTree> A(IDataSource dataSource, ModelImplementation model, MaterialFlags flags, CancellationToken cancellationToken)
+        public static Task<ModelTree> LoadTreeAsync(IDataSource dataSource, ModelImplementation model, MaterialFlags flags, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var root = JsonConvert.DeserializeObject<OcclusionCell>(dataSource.Text);
             SetFlags(root, flags);
-            return Task.FromResult(new ModelTree { MQ = root });
+            return Task.FromResult(new ModelTree { Root = root });
         }
 
         private static void SetFlags(OcclusionCell cell, MaterialFlags flags)
         {
             cell.Flags = flags;
-            foreach (var child in cell.CZ)
+            foreach (var child in cell.Children)
             {
                 SetFlags(child, flags);
             }
@@ -65,16 +65,16 @@ namespace StreamingOcclusion.Internal
         /// <summary>
         /// Adds, depth first, the root and every cell under it that has meshes to load.
         /// </summary>
-        public static void A(OcclusionCell root, List<OcclusionCell> preload)
+        public static void CollectCellsWithMeshes(OcclusionCell root, List<OcclusionCell> preload)
         {
             if (root.Meshes.Count > 0)
             {
                 preload.Add(root);
             }
 
-            foreach (var child in root.CZ)
+            foreach (var child in root.Children)
             {
-                A(child, preload);
+                CollectCellsWithMeshes(child, preload);
             }
         }
 
@@ -82,7 +82,7 @@ namespace StreamingOcclusion.Internal
         /// Loads a render node for each entry, in order, at the entry's Index as quality level. If one fails,
         /// the nodes loaded so far are released.
         /// </summary>
-        public static async Task<List<RenderNode>> A(List<NodeEntry> entries, CancellationToken cancellationToken)
+        public static async Task<List<RenderNode>> LoadRenderNodesAsync(List<NodeEntry> entries, CancellationToken cancellationToken)
         {
             var nodes = new List<RenderNode>();
             try

@@ -6,7 +6,7 @@ namespace StreamingOcclusion.Internal
     using Object = UnityEngine.Object;
 
     /// <summary>
-    /// Holds one value; callers read it through A().
+    /// Holds one value; callers read it through Get().
     /// </summary>
     internal sealed class Ref<T>
     {
@@ -17,7 +17,7 @@ namespace StreamingOcclusion.Internal
             this.value = value;
         }
 
-        public T A()
+        public T Get()
         {
             return this.value;
         }
@@ -25,7 +25,7 @@ namespace StreamingOcclusion.Internal
 
     internal sealed class MeshSlot
     {
-        public Mesh bc;
+        public Mesh Mesh;
     }
 
     /// <summary>
@@ -37,18 +37,18 @@ namespace StreamingOcclusion.Internal
         private static readonly object countLock = new object();
 
         /// <summary>The instance matrices; null when the cell is not instanced.</summary>
-        public readonly Ref<Matrix4x4[]> Ce;
-        public readonly Ref<Material> CE;
-        public readonly Ref<MeshSlot> Cd;
+        public readonly Ref<Matrix4x4[]> Instances;
+        public readonly Ref<Material> Material;
+        public readonly Ref<MeshSlot> MeshSlot;
         private readonly OcclusionCell cell;
         private bool disposed;
 
         internal RenderNode(OcclusionCell cell, Mesh mesh, Material material, Matrix4x4[] instances)
         {
             this.cell = cell;
-            this.Cd = new Ref<MeshSlot>(new MeshSlot { bc = mesh });
-            this.CE = new Ref<Material>(material);
-            this.Ce = instances == null ? null : new Ref<Matrix4x4[]>(instances);
+            this.MeshSlot = new Ref<MeshSlot>(new MeshSlot { Mesh = mesh });
+            this.Material = new Ref<Material>(material);
+            this.Instances = instances == null ? null : new Ref<Matrix4x4[]>(instances);
             lock (countLock)
             {
                 // The count follows the materials the loaded nodes hold; the model format has no textures,
@@ -72,8 +72,8 @@ namespace StreamingOcclusion.Internal
                 this.cell.LoadedCount--;
             }
 
-            Object.Destroy(this.Cd.A().bc);
-            Object.Destroy(this.CE.A());
+            Object.Destroy(this.MeshSlot.Get().Mesh);
+            Object.Destroy(this.Material.Get());
         }
     }
 }
