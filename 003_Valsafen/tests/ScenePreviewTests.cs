@@ -46,7 +46,7 @@ public class ScenePreviewTests
     }
 
     [Fact]
-    public void NodeEntriesAreEqualByTargetReferenceAndIndexNotVersion()
+    public void NodeEntriesAreEqualByTargetReferenceAndQualityNotVersion()
     {
         var cell = new OcclusionCell();
         Assert.Equal(new NodeEntry(cell, 2, 1), new NodeEntry(cell, 2, 7));

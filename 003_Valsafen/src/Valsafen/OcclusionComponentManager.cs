@@ -40,7 +40,7 @@ namespace Valsafen
         /// OcclusionCulling cycle. Used to shoot guaranteed rays at coverage targets
         /// so that hidden objects still get discovered regardless of depth.
         /// </summary>
-        private const int MaxPriorityPerFrame = 100;
+        internal const int MaxPriorityPerFrame = 100;
         /// <summary>
         /// At most 200 targets are held; requests beyond that are dropped, not queued.
         /// </summary>
@@ -67,8 +67,7 @@ namespace Valsafen
             int maxCount = Mathf.Min(buffer.Length, MaxPriorityPerFrame);
             while (PriorityTargetQueue.Count > 0 && count < maxCount)
             {
-                var pos = PriorityTargetQueue.Dequeue();
-                buffer[count] = pos;
+                buffer[count] = PriorityTargetQueue.Dequeue();
                 count++;
             }
 

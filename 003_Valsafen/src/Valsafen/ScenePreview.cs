@@ -23,7 +23,7 @@ namespace Valsafen {
         List<RenderNode> gltfModelPrefabs;
         static readonly System.Random random = new System.Random();
         static Color GetRandomColor() {
-            return new UnityEngine.Color(
+            return new Color(
                 (float)random.NextDouble(),
                 (float)random.NextDouble(),
                 (float)random.NextDouble()
@@ -48,11 +48,11 @@ namespace Valsafen {
 
         List<OcclusionCell> FlattenModel(List<OcclusionCell> original) {
             var flattenedModel = new List<OcclusionCell>();
-            foreach (var go in original) {
-                if (go.Children.Count > 0) {
-                    flattenedModel.AddRange(go.Children);
+            foreach (var cell in original) {
+                if (cell.Children.Count > 0) {
+                    flattenedModel.AddRange(cell.Children);
                 } else {
-                    flattenedModel.Add(go);
+                    flattenedModel.Add(cell);
                 }
             }
             return flattenedModel;
@@ -62,7 +62,7 @@ namespace Valsafen {
         /// Each iteration replaces every part that has children with those children, so two
         /// iterations reach grandchildren; childless parts are kept as they are.
         /// </summary>
-        List<OcclusionCell> BAEModel(OcclusionCell original, int iterations) {
+        List<OcclusionCell> FlattenLevels(OcclusionCell original, int iterations) {
             var modelParts = new List<OcclusionCell>();
             modelParts.Add(original);
             for (int i = 0; i < iterations; i++) {
@@ -82,14 +82,14 @@ namespace Valsafen {
 
             dataSource = await DataSourceLoader.LoadAsync(url, cancellationToken);
             
-            var part = await OcclusionTimer.LoadTreeAsync(
+            var tree = await OcclusionTimer.LoadTreeAsync(
                 dataSource,
                 new ModelImplementation(dataSource, hashCode, url, cancellationToken),
                 materialSettings,
                 cancellationToken
             );
 
-            modelRoot = part.Root;
+            modelRoot = tree.Root;
             
             var preload = new List<OcclusionCell>();
             OcclusionTimer.CollectCellsWithMeshes(modelRoot, preload);
@@ -110,7 +110,7 @@ namespace Valsafen {
         }
 
         public void Draw() {
-            var id = 31;
+            var layer = 31;
 
             if (gltfModelPrefabs != null) {
                 var localToWorld = instanceContainer.localToWorldMatrix;
@@ -123,7 +123,7 @@ namespace Valsafen {
                         var stridePerDraw = 511;
                         for (int i = 0; i < prefab.Instances.Get().Length; i += stridePerDraw) {
                             var currentChunkSize = Mathf.Min(stridePerDraw,  prefab.Instances.Get().Length - i);
-                            var matrices = new System.ArraySegment<Matrix4x4>(
+                            var matrices = new ArraySegment<Matrix4x4>(
                                 prefab.Instances.Get(), i, currentChunkSize
                             ).ToList();
 
@@ -138,7 +138,7 @@ namespace Valsafen {
                             Graphics.DrawMeshInstanced(prefab.MeshSlot.Get().Mesh, 0, mat, matrices);
                         }
                     } else {
-                        Graphics.DrawMesh(prefab.MeshSlot.Get().Mesh, localToWorld, prefab.Material.Get(), id);
+                        Graphics.DrawMesh(prefab.MeshSlot.Get().Mesh, localToWorld, prefab.Material.Get(), layer);
                     }
                 }
             }

@@ -9,9 +9,9 @@ namespace Valsafen
         /// Four slots rotate, so each batch's jobs get several frames to finish before its results
         /// are read.
         /// </summary>
-        private readonly int processingSlot = 4;
+        private readonly int slotCount = 4;
         private readonly HaltonVectorBuffer haltonRays;
-        private readonly int batchesPerCycle;
+        private readonly int raysPerFrame;
         private readonly LayerMask rayCastLayerMask;
         private readonly int totalRayCount;
         private readonly IOcclusionComponentManager cullingComponentManager;
@@ -28,7 +28,7 @@ namespace Valsafen
         public StreamingOcclusionCulling(int timeSlicing, int rayPerFrame, LayerMask rayCastMask, IOcclusionComponentManager colliderIDChecker)
         {
             // The ray count per frame is also the size of each batch.
-            this.batchesPerCycle = rayPerFrame;
+            this.raysPerFrame = rayPerFrame;
             this.rayCastLayerMask = rayCastMask;
             // The Halton buffer covers a full cycle. For example, 500 rays per frame with 4 slices
             // gives 2000 samples.
@@ -37,10 +37,9 @@ namespace Valsafen
             this.timeSlicing = timeSlicing;
 
 
-            int betterRaysPerJob = Utility.ComputeBatchCount(this.totalRayCount);
-            this.haltonRays = new HaltonVectorBuffer(this.totalRayCount, betterRaysPerJob);
+            this.haltonRays = new HaltonVectorBuffer(this.totalRayCount, Utility.ComputeBatchSize(this.totalRayCount));
 
-            this.raycastBatches = new RaycastBatch[this.processingSlot];
+            this.raycastBatches = new RaycastBatch[this.slotCount];
         }
 
 
@@ -68,10 +67,10 @@ namespace Valsafen
             // The camera counts as static when it moved less than 1 mm (squared distance under
             // 1e-6) and turned less than 0.1 degrees. Its state is recorded before the Halton
             // check, so objects get it even while setup is still running.
-            bool static_ = posDelta < 0.000001f && angleDelta < 0.1f;
+            bool cameraStatic = posDelta < 0.000001f && angleDelta < 0.1f;
             this.lastCameraPosition = camera.transform.position;
             this.lastCameraRotation = camera.transform.rotation;
-            StreamingOcclusionCullingObject.SetCameraStatic(static_);
+            StreamingOcclusionCullingObject.SetCameraStatic(cameraStatic);
 
             if (!this.haltonRays.IsSetupComplete())
             {
@@ -80,14 +79,14 @@ namespace Valsafen
 
             // The next slot holds the oldest batch, whose jobs were scheduled the longest time
             // ago.
-            this.currentSlot = (this.currentSlot + 1) % this.processingSlot;
+            this.currentSlot = (this.currentSlot + 1) % this.slotCount;
 
             var oldestJobBatch = this.raycastBatches[this.currentSlot];
             if (oldestJobBatch == null)
             {
                 // Batches are created and allocated on first use, so slots that are never reached
                 // never allocate.
-                oldestJobBatch = new RaycastBatch(this.haltonRays, this.batchesPerCycle, this.rayCastLayerMask, Utility.ComputeBatchCount(this.totalRayCount), this.cullingComponentManager);
+                oldestJobBatch = new RaycastBatch(this.haltonRays, this.raysPerFrame, this.rayCastLayerMask, Utility.ComputeBatchSize(this.totalRayCount), this.cullingComponentManager);
                 oldestJobBatch.AllocateBuffers();
                 this.raycastBatches[this.currentSlot] = oldestJobBatch;
             }
@@ -102,7 +101,7 @@ namespace Valsafen
 
         public void OnDestroy()
         {
-            for (int i = 0; i < this.processingSlot; i++)
+            for (int i = 0; i < this.slotCount; i++)
             {
                 var batch = this.raycastBatches[i];
                 if (batch != null)

@@ -66,7 +66,7 @@ namespace Valsafen
         private Collider colliderRef;
         private Mesh bboxOcclusionMesh;
 
-        private bool isBoundingBoxOnlyObject = false;
+        private bool isFlatObject = false;
         private bool boundsComputed = false;
         private Bounds worldBounds;
 
@@ -108,9 +108,9 @@ namespace Valsafen
 
             // Initialize bounding box and determine if this is a flat model
             Vector3 boundingBoxSize = boundingBox.GetDimensions();
-            DetermineBoundingBoxOnlyStatus(boundingBoxSize);
+            DetermineFlatStatus(boundingBoxSize);
 
-            UpdateFingerprintHash();
+            UpdateCachedTransform();
         }
 
         internal void SetPartition(OcclusionCell partition)
@@ -151,8 +151,7 @@ namespace Valsafen
                     colliderRef = null;
                 }
 
-                PhysicsMeshBakeJob bakeMeshJob = new PhysicsMeshBakeJob(bboxOcclusionMesh.GetInstanceID());
-                colliderData.BakeMeshJobHandle = bakeMeshJob.Schedule();
+                colliderData.BakeMeshJobHandle = new PhysicsMeshBakeJob(bboxOcclusionMesh.GetInstanceID()).Schedule();
                 // Clearing the flag makes Update add a new MeshCollider once the bake job
                 // completes.
                 colliderData.DidAddCollider = false;
@@ -166,7 +165,7 @@ namespace Valsafen
 
         private void OnDestroy()
         {
-            DisableRenderer();
+            ReleaseCollider();
         }
 
         #region Static Methods
@@ -188,7 +187,7 @@ namespace Valsafen
             // Find all MeshRenderer components on this GameObject and its children
             cachedMeshRenderer = gameObject.GetComponentsInChildren<MeshRenderer>(true);
 
-            if (isBoundingBoxOnlyObject)
+            if (isFlatObject)
             {
                 // Flat objects get twice the duration before their first hide.
                 currentOcclusionDuration = maxOcclusionDuration * 2f;
@@ -244,12 +243,12 @@ namespace Valsafen
 
             // Reset duration when object enters the frustum; Max keeps a flat object's doubled
             // first duration.
-            if (visibleThisFrame && !hasFrustumHitState)
+            if (visibleThisFrame && !wasOnScreen)
             {
                 currentOcclusionDuration = Mathf.Max(currentOcclusionDuration, maxOcclusionDuration);
                 lastOcclusionDurationRemainder = 0.5f;
             }
-            hasFrustumHitState = visibleThisFrame;
+            wasOnScreen = visibleThisFrame;
 
             // Off-screen objects keep their duration and are not hidden here.
             if (!visibleThisFrame)
@@ -319,13 +318,13 @@ namespace Valsafen
             // Reset duration based on screen coverage
             if (boundsComputed)
             {
-                // The duration after a hit is never less than the maximum; CalculateDistance can
-                // raise it to 3.0 for objects with small coverage.
-                currentOcclusionDuration = Mathf.Max(maxOcclusionDuration, CalculateDistance(worldBounds, streamingModel.ViewerCamera));
+                // The duration after a hit is never less than the maximum;
+                // CalculateCoverageDuration can raise it to 3.0 for objects with small coverage.
+                currentOcclusionDuration = Mathf.Max(maxOcclusionDuration, CalculateCoverageDuration(worldBounds, streamingModel.ViewerCamera));
             }
             else if (TryGetBounds(out Bounds b))
             {
-                currentOcclusionDuration = Mathf.Max(maxOcclusionDuration, CalculateDistance(b, streamingModel.ViewerCamera));
+                currentOcclusionDuration = Mathf.Max(maxOcclusionDuration, CalculateCoverageDuration(b, streamingModel.ViewerCamera));
             }
             else
             {
@@ -449,7 +448,7 @@ namespace Valsafen
         /// Calculates a duration from the screen coverage of the bounds:
         /// 0.5 at full coverage up to 3.0 when the bounds cover nothing.
         /// </summary>
-        private float CalculateDistance(Bounds bounds, Camera camera)
+        private float CalculateCoverageDuration(Bounds bounds, Camera camera)
         {
             Vector3 center = bounds.center;
             Vector3 extents = bounds.extents;
@@ -497,11 +496,11 @@ namespace Valsafen
             // change.
             boundsComputed = CalculateWorldBounds(out worldBounds);
             if (boundsComputed)
-                DetermineBoundingBoxOnlyStatus(worldBounds.size);
+                DetermineFlatStatus(worldBounds.size);
 
             // The transform snapshot is taken after the recompute, so the next change check
             // compares against these bounds.
-            UpdateFingerprintHash();
+            UpdateCachedTransform();
         }
 
         bool CalculateWorldBounds(out Bounds bounds)
@@ -586,7 +585,7 @@ namespace Valsafen
         /// <summary>
         /// Determines whether a bounding box is significantly thinner in one dimension.
         /// </summary>
-        private void DetermineBoundingBoxOnlyStatus(Vector3 boundingBoxSize)
+        private void DetermineFlatStatus(Vector3 boundingBoxSize)
         {
             // Find the minimum dimension
             float[] dimensions = new float[] { Mathf.Abs(boundingBoxSize.x), Mathf.Abs(boundingBoxSize.y), Mathf.Abs(boundingBoxSize.z) };
@@ -598,7 +597,7 @@ namespace Valsafen
             float maxDim = dimensions[2];
 
             // Flat if the smallest dimension is under 10% of the largest or under 20% of the middle one
-            isBoundingBoxOnlyObject = maxDim > 0.000001f && (minDim / maxDim < 0.1f || minDim / midDim < 0.2f);
+            isFlatObject = maxDim > 0.000001f && (minDim / maxDim < 0.1f || minDim / midDim < 0.2f);
         }
 
         /// <summary>
@@ -614,7 +613,7 @@ namespace Valsafen
         /// <summary>
         /// Updates the cached transform values for change detection.
         /// </summary>
-        void UpdateFingerprintHash()
+        void UpdateCachedTransform()
         {
             lastKnownPosition = transform.position;
             lastKnownRotation = transform.rotation;
@@ -626,13 +625,13 @@ namespace Valsafen
         /// </summary>
         bool TrackedByCamera()
         {
-            return streamingModel?.ViewerCamera != null && streamingModel?.ViewerCamera != null;
+            return streamingModel?.ViewerCamera != null;
         }
 
         /// <summary>
         /// Unregisters the collider and destroys the bounding-box occlusion mesh.
         /// </summary>
-        void DisableRenderer()
+        void ReleaseCollider()
         {
             if (colliderRef != null)
             {
@@ -648,7 +647,7 @@ namespace Valsafen
 
         // Fields
         private bool shadowsEnabled = true;
-        private bool hasFrustumHitState;
+        private bool wasOnScreen;
 
         private static readonly RaycastHit[] s_rayHitResults = new RaycastHit[8];
 

@@ -8,7 +8,7 @@ namespace Valsafen
 
     public static class Utility
     {
-        internal static int ComputeBatchCount(int count)
+        internal static int ComputeBatchSize(int count)
         {
             // At least two workers are assumed, leaving one core free. For example, 8 cores and
             // 2000 rays gives 2000 / 7 rounded up = 286 per batch.

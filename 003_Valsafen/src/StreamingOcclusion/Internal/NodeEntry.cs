@@ -2,19 +2,19 @@ using System;
 
 namespace StreamingOcclusion.Internal
 {
-    internal struct NodeEntry : System.IEquatable<NodeEntry>
+    internal struct NodeEntry : IEquatable<NodeEntry>
     {
         public OcclusionCell Target;
-        public int Index;
+        public int Quality;
         public int Version;
 
         /// <summary>
-        /// default(NodeEntry) skips this constructor, leaving Index 0 rather than -1.
+        /// default(NodeEntry) skips this constructor, leaving Quality 0 rather than -1.
         /// </summary>
-        public NodeEntry(OcclusionCell target = null, int index = -1, int version = 0)
+        public NodeEntry(OcclusionCell target = null, int quality = -1, int version = 0)
         {
             this.Target = target;
-            this.Index = index;
+            this.Quality = quality;
             this.Version = version;
         }
 
@@ -24,7 +24,7 @@ namespace StreamingOcclusion.Internal
         /// </summary>
         public bool Equals(NodeEntry other)
         {
-            return object.ReferenceEquals((object)this.Target, (object)other.Target) && this.Index == other.Index;
+            return object.ReferenceEquals(this.Target, other.Target) && this.Quality == other.Quality;
         }
 
         public override bool Equals(object obj)
@@ -40,7 +40,7 @@ namespace StreamingOcclusion.Internal
         public override int GetHashCode()
         {
             // Version is left out so equal entries always hash alike.
-            return new System.ValueTuple<OcclusionCell, int>(this.Target, this.Index).GetHashCode();
+            return (this.Target, this.Quality).GetHashCode();
         }
 
         public static bool operator ==(NodeEntry left, NodeEntry right)

@@ -79,7 +79,7 @@ namespace StreamingOcclusion.Internal
         }
 
         /// <summary>
-        /// Loads a render node for each entry, in order, at the entry's Index as quality level. If one fails,
+        /// Loads a render node for each entry, in order, at the entry's quality level. If one fails,
         /// the nodes loaded so far are released.
         /// </summary>
         public static async Task<List<RenderNode>> LoadRenderNodesAsync(List<NodeEntry> entries, CancellationToken cancellationToken)
@@ -90,7 +90,7 @@ namespace StreamingOcclusion.Internal
                 foreach (var entry in entries)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    nodes.Add(Load(entry.Target, entry.Index));
+                    nodes.Add(Load(entry.Target, entry.Quality));
                 }
             }
             catch

@@ -92,9 +92,9 @@ namespace StreamingOcclusion.Internal
             raycastHits = new NativeArray<RaycastHit>(rayCount, Allocator.Persistent, NativeArrayOptions.ClearMemory);
             raycastCommands = new NativeArray<RaycastCommand>(rayCount, Allocator.Persistent, NativeArrayOptions.ClearMemory);
             inverseViewProjection = new NativeArray<float4x4>(1, Allocator.Persistent, NativeArrayOptions.ClearMemory);
-            // The capacity is the per-frame priority cap in OcclusionComponentManager, 100, or the
-            // batch's ray count if that is smaller, so priority targets never outnumber the rays.
-            priorityTargets = new NativeArray<float3>(Mathf.Min(100, rayCount), Allocator.Persistent, NativeArrayOptions.ClearMemory);
+            // The capacity is the per-frame priority cap in OcclusionComponentManager, or the batch's
+            // ray count if that is smaller, so priority targets never outnumber the rays.
+            priorityTargets = new NativeArray<float3>(Mathf.Min(OcclusionComponentManager.MaxPriorityPerFrame, rayCount), Allocator.Persistent, NativeArrayOptions.ClearMemory);
         }
 
         internal void ScheduleRaycasts(Camera camera)
