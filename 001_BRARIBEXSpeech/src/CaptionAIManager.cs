@@ -251,7 +251,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("sendCaption - exception: " + e);
-                return -2009;
+                return ErrorCode.SendCaptionException;
             }
         }
         #endregion --------------Caption--------------
@@ -307,7 +307,7 @@ namespace BRARIBEX.Speech
                 // The literal "viveToken" is sent as the auth key name, and viveToken supplies its
                 // value. With attempts 0 and a 5000 ms delay, the retry behaviour is decided by
                 // the native client.
-                ret = CAC_connect(caClient, serverUrl, uid, userName, "viveToken", viveToken, authType, 0, 5000);
+                ret = CAC_connect(caClient, serverUrl, uid, userName, "viveToken", viveToken, authType, ReconnectionConfig.RECONN_ATTEMPTS, ReconnectionConfig.RECONN_DELAY_MS);
                 if (ret != 0)
                 {
                     UnityLog.LogError("init - connect error:" + ret);
@@ -321,7 +321,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("init - connect exception: " + e);
-                return -2010;
+                return ErrorCode.ConnectException;
             }
 
             // Pins this instance so native callbacks can recover it from thisPtr, as
@@ -344,10 +344,10 @@ namespace BRARIBEX.Speech
                 // The silence reminder fires after 30 s; sendRemind then arms the 15 s stop
                 // watchdog. These watchdogs exist only when the silenceDetector property is
                 // "enable" at init time.
-                remindWatchdog = new SoftwareWatchdog(30 * 1000, sendRemind, "remind");
+                remindWatchdog = new SoftwareWatchdog(SilenceDetectorTimeout.NO_SPEAKING_TIMOUT_MS, sendRemind, "remind");
 
                 UnityLog.LogDebug("init - initial stopSTTWatchdog watchdog");
-                stopSTTWatchdog = new SoftwareWatchdog(15 * 1000, sendSTTStop, "stopSTT");
+                stopSTTWatchdog = new SoftwareWatchdog(SilenceDetectorTimeout.NO_RESPONSE_TIMEOUT_MS, sendSTTStop, "stopSTT");
             }
 
             updateCloudSS();
@@ -357,7 +357,7 @@ namespace BRARIBEX.Speech
             {
                 if (requestAzureToken() != 0)
                 {
-                    return -2011;
+                    return ErrorCode.RequestAzureTokenException;
                 }
             }
            
@@ -841,7 +841,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("joinRoom - exception: " + e);
-                return -2001;
+                return ErrorCode.JoinRoomException;
             }
 
             // The VAD thread is created only once per room. lock(this) pairs with the join in
@@ -914,7 +914,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("leaveRoom - exception: " + e);
-                return -2002;
+                return ErrorCode.LeaveRoomException;
             }
         }
         #endregion ------------Room Control-----------
@@ -940,7 +940,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("enableCaption - exception: " + e);
-                return -2003;
+                return ErrorCode.EnableCaptionException;
             }
         }
 
@@ -959,7 +959,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("disableCaption - exception: " + e);
-                return -2004;
+                return ErrorCode.DisableCaptionException;
             }
         }
 
@@ -996,7 +996,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("getRoomCaptionStatus - exception: " + e);
-                return -2005;
+                return ErrorCode.GetRoomCaptionStatusException;
             }
         }
       
@@ -1021,7 +1021,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("changeLocale - exception: " + e);
-                return -2006;
+                return ErrorCode.ChangeLocaleException;
             }
         }
         
@@ -1140,7 +1140,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("requestAzureToken - exception: " + e);
-                return -2011;
+                return ErrorCode.RequestAzureTokenException;
             }
         }
 
@@ -1620,7 +1620,7 @@ namespace BRARIBEX.Speech
             if (meetingConfig.userList == null)
             {
                 UnityLog.LogWarning("startMeeting - recipient is null");
-                return -2012;
+                return ErrorCode.InvalidInput;
             }
 
             string[] sourceLangList = { "zh-TW", "zh-CN", "en-US", "ar-SA", "de-DE", "es-ES", "fr-FR", "ja-JP", "ko-KR" };
@@ -1629,7 +1629,7 @@ namespace BRARIBEX.Speech
             if (!sourceLangList.Contains(meetingConfig.meetingLanguage) && meetingConfig.meetingLanguage != null)
             {
                 UnityLog.LogWarning("startMeeting - meetingLanguage is invalid (" + meetingConfig.meetingLanguage + ")");
-                return -2012;
+                return ErrorCode.InvalidInput;
             }
 
             // An empty list, or one whose entries join to an empty string, counts as no
@@ -1637,7 +1637,7 @@ namespace BRARIBEX.Speech
             if (string.IsNullOrEmpty(string.Join(",", meetingConfig.userList)))
             {
                 UnityLog.LogWarning("startMeeting - recipient is empty");
-                return -2012;
+                return ErrorCode.InvalidInput;
             }
             
             var jsonMeetingConfig = JsonConvert.SerializeObject(meetingConfig);
@@ -1653,7 +1653,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("startMeeting - exception: " + e);
-                return -2007;
+                return ErrorCode.StartMeetingException;
             }
         }
 
@@ -1669,13 +1669,13 @@ namespace BRARIBEX.Speech
             if (meetingConfig.userList == null)
             {
                 UnityLog.LogError("stopMeeting - recipient is null");
-                return -2012;
+                return ErrorCode.InvalidInput;
             }
 
             if (string.IsNullOrEmpty(string.Join(",", meetingConfig.userList)))
             {
                 UnityLog.LogError("stopMeeting - recipient is empty");
-                return -2012;
+                return ErrorCode.InvalidInput;
             }
 
             var jsonMeetingConfig = JsonConvert.SerializeObject(meetingConfig);
@@ -1691,7 +1691,7 @@ namespace BRARIBEX.Speech
             catch (Exception e)
             {
                 UnityLog.LogError("stopMeeting - exception: " + e);
-                return -2008;
+                return ErrorCode.StopMeetingException;
             }
         }
 #endregion ---------meeting control----------
@@ -1743,7 +1743,7 @@ namespace BRARIBEX.Speech
                 catch (Exception e)
                 {
                     UnityLog.LogError("sendMyCaption - exception: " + e);
-                    return -2009;
+                    return ErrorCode.SendCaptionException;
                 }
             }
 
@@ -1902,7 +1902,7 @@ namespace BRARIBEX.Speech
                 if (error.Reason != CancellationReason.CancelledByUser)
                 {
                     UnityLog.LogError(string.Format("onError retry count: {0}", caManager.STTRetryCount));
-                    if (caManager.STTRetryCount < 5)
+                    if (caManager.STTRetryCount < STTConfig.STT_ATTEMPTS)
                     {
                         caManager.STTRetryCount++;
                         caManager.STT_Restart();
@@ -1968,7 +1968,7 @@ namespace BRARIBEX.Speech
                 catch (Exception e)
                 {
                     UnityLog.LogError("setCloudSSConfiguration - exception: " + e);
-                    return -2013;
+                    return ErrorCode.SetCloudSSConfigException;
                 }
             }
             else
@@ -2006,7 +2006,7 @@ namespace BRARIBEX.Speech
                 catch (Exception e)
                 {
                     UnityLog.LogError("updateCloudSSStatus - exception: " + e);
-                    return -2014;
+                    return ErrorCode.UpdateCloudSSStatusException;
                 }
             }
             else

@@ -62,8 +62,7 @@ namespace BRARIBEX.Speech
     class STTConfig
     {
         /// <summary>
-        /// Each override here is empty, so choosing this provider creates an engine that produces
-        /// no events and no audio.
+        /// How many times onError restarts STT before the error is reported.
         /// </summary>
         public const int STT_ATTEMPTS = 5 ;
     }

@@ -28,7 +28,7 @@ namespace BRARIBEX.Speech.Tests
             try
             {
                 using (var client = new Client(cloudSS: "disable"))
-                    Assert.Equal(-2011, client.InitResult);
+                    Assert.Equal(ErrorCode.RequestAzureTokenException, client.InitResult);
                 using (var client = new Client(cloudSS: "enable"))
                     Assert.Equal(0, client.InitResult);
             }
@@ -39,17 +39,17 @@ namespace BRARIBEX.Speech.Tests
         }
 
         [Fact]
-        public void StartMeeting_and_stopMeeting_reject_bad_input_with_2012()
+        public void StartMeeting_and_stopMeeting_reject_bad_input_with_InvalidInput()
         {
             using var client = new Client();
             client.Open("room-m");
             var users = new List<string> { "u1" };
             var empty = new List<string> { "" };
-            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { meetingLanguage = "en-US" }));
-            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { userList = users, meetingLanguage = "en" }));
-            Assert.Equal(-2012, client.Manager.startMeeting(new MeetingConfig { userList = empty, meetingLanguage = "en-US" }));
-            Assert.Equal(-2012, client.Manager.stopMeeting(new MeetingConfig()));
-            Assert.Equal(-2012, client.Manager.stopMeeting(new MeetingConfig { userList = empty }));
+            Assert.Equal(ErrorCode.InvalidInput, client.Manager.startMeeting(new MeetingConfig { meetingLanguage = "en-US" }));
+            Assert.Equal(ErrorCode.InvalidInput, client.Manager.startMeeting(new MeetingConfig { userList = users, meetingLanguage = "en" }));
+            Assert.Equal(ErrorCode.InvalidInput, client.Manager.startMeeting(new MeetingConfig { userList = empty, meetingLanguage = "en-US" }));
+            Assert.Equal(ErrorCode.InvalidInput, client.Manager.stopMeeting(new MeetingConfig()));
+            Assert.Equal(ErrorCode.InvalidInput, client.Manager.stopMeeting(new MeetingConfig { userList = empty }));
             Assert.Empty(client.Meetings);
 
             // no language: a meeting in several languages; an offset out of range is set to 0
