@@ -496,7 +496,6 @@ namespace BRARIBEX.Speech
                 // 16000 bytes holds 0.5 s of the 32000 bytes-per-second PCM, so each read takes at
                 // most half a second of audio.
                 byte[] buffer = new byte[16000];
-                uint filledSize = 0;
 
                 while (true)
                 {
@@ -506,9 +505,8 @@ namespace BRARIBEX.Speech
                     {
                         break;
                     }
-                    // filledSize stays 0, so each chunk is copied from the start of the buffer.
                     // Only the first readSize bytes of this read are appended.
-                    memoryStream.Write(buffer, (int)filledSize, Convert.ToInt32(readSize));
+                    memoryStream.Write(buffer, 0, Convert.ToInt32(readSize));
                 }
                 // Delivered once, as one array holding the whole utterance, after the stream is
                 // drained.
@@ -750,23 +748,23 @@ namespace BRARIBEX.Speech
                 // Keys are target-language codes mapped to translations, plus the detected source
                 // language mapped to the recognized text. Dictionary.Add throws if that source key
                 // is already among the targets.
-                var translatedString = new Dictionary<string, string>();
+                var translations = new Dictionary<string, string>();
                 foreach (var element in e.Result.Translations)
                 {
                     UnityLog.LogDebug($"AzureCognitiveEngine: TRANSLATING into '{element.Key}': " + element.Value);
-                    translatedString.Add(element.Key, element.Value);
+                    translations.Add(element.Key, element.Value);
                 }
-                translatedString.Add(fromLanguage, e.Result.Text);
+                translations.Add(fromLanguage, e.Result.Text);
 
-                mEventHandler?.onTranslatePartial(detectedData, translatedString);
+                mEventHandler?.onTranslatePartial(detectedData, translations);
             }
             else
             {
                 // An empty partial is still forwarded, with no entries, so the app gets every
                 // update.
-                var translatedString = new Dictionary<string, string>();
+                var translations = new Dictionary<string, string>();
                 UnityLog.LogInfo($"AzureCognitiveEngine: TRANSLATING into empty");
-                mEventHandler?.onTranslatePartial(detectedData, translatedString);
+                mEventHandler?.onTranslatePartial(detectedData, translations);
             }
         }
 
@@ -784,23 +782,23 @@ namespace BRARIBEX.Speech
 
                 if (!string.IsNullOrEmpty(e.Result.Text))
                 {
-                    var translatedString = new Dictionary<string, string>();
+                    var translations = new Dictionary<string, string>();
                     foreach (var element in e.Result.Translations)
                     {
                         UnityLog.LogDebug($"AzureCognitiveEngine: TRANSLATED into '{element.Key}': {element.Value}");
-                        translatedString.Add(element.Key, element.Value);
+                        translations.Add(element.Key, element.Value);
                     }
                     // Same key layout as the partial handler, so Add throws the same way on a
                     // duplicate key.
-                    translatedString.Add(fromLanguage, e.Result.Text);
+                    translations.Add(fromLanguage, e.Result.Text);
 
-                    mEventHandler?.onTranslate(detectedData, translatedString);
+                    mEventHandler?.onTranslate(detectedData, translations);
                 }
                 else
                 {
                     UnityLog.LogInfo($"AzureCognitiveEngine: TRANSLATED into empty");
-                    var translatedString = new Dictionary<string, string>();
-                    mEventHandler?.onTranslate(detectedData, translatedString);
+                    var translations = new Dictionary<string, string>();
+                    mEventHandler?.onTranslate(detectedData, translations);
                 }
             }
             else if (e.Result.Reason == ResultReason.RecognizedSpeech)
@@ -825,26 +823,26 @@ namespace BRARIBEX.Speech
                 {
                     UnityLog.LogWarning($"CANCELED: ErrorCode={e.ErrorCode}");
                     UnityLog.LogWarning("CANCELED: ErrorDetails=" + e.ErrorDetails);
-                    string AzureErrorRSP = JsonConvert.SerializeObject(new AzureErrorRSP()
+                    string errorJson = JsonConvert.SerializeObject(new AzureErrorRSP()
                     {
                         Reason = e.Reason,
                         Code = e.ErrorCode,
                         ErrorDetails = e.ErrorDetails,
                     });
                     // The error goes to the app as JSON with the reason, code and details.
-                    mEventHandler.onError(AzureErrorRSP);
+                    mEventHandler.onError(errorJson);
                 }
                 else if (e.Reason == CancellationReason.EndOfStream)
                 {
                     // EndOfStream is reported through onError too, with empty details. Consumers
                     // need to tell it apart from a real error by Reason.
-                    string AzureErrorRSP = JsonConvert.SerializeObject(new AzureErrorRSP()
+                    string errorJson = JsonConvert.SerializeObject(new AzureErrorRSP()
                     {
                         Reason = e.Reason,
                         Code = e.ErrorCode,
                         ErrorDetails = "",
                     });
-                    mEventHandler.onError(AzureErrorRSP);
+                    mEventHandler.onError(errorJson);
                 }
             }
             catch (Exception ex)

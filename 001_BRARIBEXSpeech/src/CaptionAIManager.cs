@@ -393,13 +393,13 @@ namespace BRARIBEX.Speech
         {
             try
             {
-                var responseStr = JsonConvert.DeserializeObject<Response>(jsonResult);
-                if(responseStr != null)
+                var response = JsonConvert.DeserializeObject<Response>(jsonResult);
+                if(response != null)
                 {
-                    UnityLog.LogWarning("onConnectErrorEvent: " + responseStr.Reason);
+                    UnityLog.LogWarning("onConnectErrorEvent: " + response.Reason);
                     if(errorEvent != null)
                     {
-                        errorEvent("onConnectError", "onConnectError: " + responseStr.Reason);
+                        errorEvent("onConnectError", "onConnectError: " + response.Reason);
                     }
                 }
                 else
@@ -513,7 +513,7 @@ namespace BRARIBEX.Speech
         }
 
         [MonoPInvokeCallback(typeof(eventListener))]
-        static void onNotifyMeetingStatusEvent(string eventName, string data, IntPtr savedPtr)
+        static void onNotifyMeetingStatusEvent(string eventName, string data, IntPtr thisPtr)
         {
             if (meetingStatusEvent == null)
             {
@@ -530,8 +530,7 @@ namespace BRARIBEX.Speech
                 UnityLog.LogInfo(string.Format("onNotifyMeetingStatusEvent - meeting status = {0}, reason = {1}, language = {2}, isSingleLanguage = {3}", notification.status, notification.reason, notification.meetingLanguage, notification.isSingleLanguage));
                 // The instance is recovered from the GCHandle pinned in init, because static
                 // callbacks have no this. It is used only by the SDK path below.
-                GCHandle handle = GCHandle.FromIntPtr(savedPtr);
-                CaptionAIManager instance = (CaptionAIManager)handle.Target;
+                CaptionAIManager instance = (CaptionAIManager)GCHandle.FromIntPtr(thisPtr).Target;
 
                 // In cloud mode only the local configuration's mode and language are changed, and
                 // the hub handles recognition. In SDK mode the recognizer may need reloading,
@@ -540,7 +539,7 @@ namespace BRARIBEX.Speech
                 if (cloudSS)
                 {
                     // cloudSS: update notifyMeetingStatusEvent
-                    UnityLog.LogDebug(string.Format("Meeting runs in cloudSS, do not need to update SS config."));
+                    UnityLog.LogDebug("Meeting runs in cloudSS, do not need to update SS config.");
                     if (notification.isSingleLanguage)
                     {
                         if (notification.status == MeetingStatus.STARTED)
@@ -561,17 +560,17 @@ namespace BRARIBEX.Speech
                     {
                         if (notification.status == MeetingStatus.STARTED)
                         {
-                            UnityLog.LogInfo(string.Format("Meeting starts, switchs to transcription."));
+                            UnityLog.LogInfo("Meeting starts, switchs to transcription.");
                             instance.updateSSConfiguration(notification.meetingLanguage, SpeechConfiguration.SpeechMode.TRANSCRIPTION);
                         }
                         else if(notification.status == MeetingStatus.STOPPED)
                         {
-                            UnityLog.LogInfo(string.Format("Meeting stops, switchs to translation."));
+                            UnityLog.LogInfo("Meeting stops, switchs to translation.");
                             instance.updateSSConfiguration(CaptionAIManager.sourceLang, SpeechConfiguration.SpeechMode.TRANSLATION);
                         }
                         else
                         {
-                            UnityLog.LogInfo(string.Format("Meeting starts, stay at translation."));
+                            UnityLog.LogInfo("Meeting starts, stay at translation.");
                         }
                     });
                 }
@@ -597,7 +596,7 @@ namespace BRARIBEX.Speech
             try
             {
                 // Payload "1" means STT started; any other integer means stopped.
-                var isSTTStart = Int32.Parse(data) == 0x1;
+                var isSTTStart = Int32.Parse(data) == 1;
                 UnityLog.LogInfo("onNotifySpeechServiceStatusEvent - " + ((isSTTStart) ? "STT_START" : "STT_STOP"));
                 sttStatusEvent((isSTTStart) ? SttStatus.START : SttStatus.STOP);
             }
@@ -989,9 +988,9 @@ namespace BRARIBEX.Speech
                     return ret;
                 }
 
-                var resultStr = JsonConvert.DeserializeObject<Response>((resultBuffer.ToString()));
-                UnityLog.LogDebug("getRoomCaptionStatus - result: " + resultStr.Result);
-                return Int32.Parse(resultStr.Result);
+                var response = JsonConvert.DeserializeObject<Response>(resultBuffer.ToString());
+                UnityLog.LogDebug("getRoomCaptionStatus - result: " + response.Result);
+                return Int32.Parse(response.Result);
             }
             catch (Exception e)
             {
@@ -1128,7 +1127,7 @@ namespace BRARIBEX.Speech
                 int ret = CAC_requestAzureToken(caClient, resultBuffer, resultBuffer.Capacity);
                 if (ret == 0)
                 {
-                    var resultArr = JsonConvert.DeserializeObject<ResponseArray>((resultBuffer.ToString()));
+                    var resultArr = JsonConvert.DeserializeObject<ResponseArray>(resultBuffer.ToString());
                     refreshToken(resultArr.Result[0], resultArr.Result[1]);
                 }
                 else
@@ -1405,8 +1404,8 @@ namespace BRARIBEX.Speech
                                 // Dequeue the buffer
                                 while (frameQueue.Count > 0)
                                 {
-                                    byte[] toEnqueueFrame = frameQueue.Dequeue();
-                                    processSpeech(toEnqueueFrame);
+                                    byte[] queuedFrame = frameQueue.Dequeue();
+                                    processSpeech(queuedFrame);
                                 }
                                 processSpeech(frame);
                             }
@@ -2199,7 +2198,6 @@ namespace BRARIBEX.Speech
             speechProvider = provider;
             if (speechConfiguration != null)
             {
-                speechConfiguration.getSpeechProvider();
                 speechConfiguration.setSpeechProvider(provider);
             }
 

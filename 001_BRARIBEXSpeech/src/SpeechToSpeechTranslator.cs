@@ -226,23 +226,23 @@ namespace BRARIBEX.Speech
                 }
 
 
-                Caption result2 = new Caption();
-                result2.uid = speechToSpeech?.captionUserId;
-                result2.userName = speechToSpeech?.captionUserName;
-                result2.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
-                result2.isCompleted = true;
+                Caption caption = new Caption();
+                caption.uid = speechToSpeech?.captionUserId;
+                caption.userName = speechToSpeech?.captionUserName;
+                caption.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
+                caption.isCompleted = true;
                 // The keys ResultId, Reason, Text, Duration and Offset must be present. A missing
                 // key throws KeyNotFoundException.
-                result2.resultId = result["ResultId"];
-                result2.resultReason = result["Reason"];
-                result2.text = result["Text"];
-                result2.duration = result["Duration"];
-                result2.offset = result["Offset"];
-                result2.translation = s;
+                caption.resultId = result["ResultId"];
+                caption.resultReason = result["Reason"];
+                caption.text = result["Text"];
+                caption.duration = result["Duration"];
+                caption.offset = result["Offset"];
+                caption.translation = s;
           
                 // Final results are marked isCompleted = true and partial results false; that flag
                 // is what lets a listener tell them apart.
-                speechToSpeech?.onTextEvent(result2);
+                speechToSpeech?.onTextEvent(caption);
             }
             public void onTranslatePartial(string s)
             {
@@ -251,19 +251,19 @@ namespace BRARIBEX.Speech
             public void onTranslatePartial(Dictionary<string, string> result, Dictionary<string, string> s)
             {
 
-                Caption result2 = new Caption();
-                result2.uid = speechToSpeech?.captionUserId;
-                result2.userName = speechToSpeech?.captionUserName;
-                result2.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
-                result2.isCompleted = false;
-                result2.resultId = result["ResultId"];
-                result2.resultReason = result["Reason"];
-                result2.text = result["Text"];
-                result2.duration = result["Duration"];
-                result2.offset = result["Offset"];
-                result2.translation = s;
+                Caption caption = new Caption();
+                caption.uid = speechToSpeech?.captionUserId;
+                caption.userName = speechToSpeech?.captionUserName;
+                caption.clientTs = CaptionAIManager.toLocalIso8601(DateTime.Now);
+                caption.isCompleted = false;
+                caption.resultId = result["ResultId"];
+                caption.resultReason = result["Reason"];
+                caption.text = result["Text"];
+                caption.duration = result["Duration"];
+                caption.offset = result["Offset"];
+                caption.translation = s;
 
-                speechToSpeech?.onTextEvent(result2);
+                speechToSpeech?.onTextEvent(caption);
             }
             public void onSynthesisResult(byte[] result)
             {
