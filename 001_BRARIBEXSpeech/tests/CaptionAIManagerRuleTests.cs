@@ -86,7 +86,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.True(eventually(false));
         }
 
-        [Fact] // 9k
+        [Fact]
         public void OnError_restarts_STT_five_times_then_reports_the_error()
         {
             using var peer = new Peer("room-e", "es");

@@ -101,7 +101,7 @@ namespace BRARIBEX.Speech.Tests
     [Collection("CaptionAIManager")]
     public class CaptionAIManagerTests
     {
-        [Fact] // 9a
+        [Fact]
         public void Init_connects_to_the_hub_and_deInit_releases_it()
         {
             var client = new Client(cloudSS: "disable");
@@ -116,7 +116,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.NotEqual(0, client.Manager.joinRoom("room-a"));
         }
 
-        [Fact] // 9b
+        [Fact]
         public void JoinRoom_starts_STT_when_the_room_has_captions_and_leaveRoom_stops_it()
         {
             using var peer = new Peer("room-b", "es");
@@ -129,7 +129,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(SttStatus.STOP, Client.Next(client.Stt, 5));
         }
 
-        [Fact] // 9c, and the caption locale filter in translation mode
+        [Fact] // also the caption locale filter in translation mode
         public void Captions_from_the_room_reach_the_listener_in_its_locale()
         {
             using var client = new Client();
@@ -152,7 +152,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Empty(client.Captions);
         }
 
-        [Theory] // 9d (SDK mode) and 9e (cloud mode)
+        [Theory]
         [InlineData("disable")]
         [InlineData("enable")]
         public void Speech_comes_back_from_the_hub_as_a_caption(string cloudSS)
@@ -172,7 +172,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(SttStatus.STOP, Client.Next(client.Stt));
         }
 
-        [Theory] // 9f, without VAD: in cloud mode, and in SDK mode where unmuting starts STT again
+        [Theory] // without VAD: in cloud mode, and in SDK mode where unmuting starts STT again
         [InlineData("enable")]
         [InlineData("disable")]
         public void Muting_the_microphone_ends_the_utterance(string cloudSS)
@@ -189,7 +189,7 @@ namespace BRARIBEX.Speech.Tests
             }
         }
 
-        [Fact] // 9f, SDK mode with VAD
+        [Fact] // SDK mode with VAD
         public void Muted_speech_neither_reaches_the_recognizer_nor_starts_STT_in_SDK_mode()
         {
             using var client = new Client(cloudSS: "disable");
@@ -207,7 +207,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(SttStatus.START, Client.Next(client.Stt));
         }
 
-        [Fact] // 9g: waits for the 30 s and 15 s watchdogs
+        [Fact] // waits for the 30 s and 15 s watchdogs
         public void Silence_detector_reminds_then_stops_STT_and_replyActive_false_stops_it_at_once()
         {
             using var peer = new Peer("room-g", "es");
@@ -230,7 +230,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal(SttStatus.STOP, Client.Next(client.Stt, 1));
         }
 
-        [Fact] // 9h
+        [Fact]
         public void Meeting_status_from_the_hub_reaches_the_listener()
         {
             using var client = new Client();
@@ -242,7 +242,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.Equal("STOPPED INTENDED en-US True", Client.Next(client.Meetings, 1));
         }
 
-        [Fact] // 9i, with a speech-service error from the hub (9k)
+        [Fact] // with a speech-service error from the hub
         public void Cloud_speech_settings_reach_the_hub()
         {
             using var client = new Client(vad: "disable");
@@ -267,7 +267,7 @@ namespace BRARIBEX.Speech.Tests
             Assert.False(string.IsNullOrEmpty(caption.translation["es-MX"]));
         }
 
-        [Fact] // 9j, and the frame counts the VAD settings give
+        [Fact] // also the frame counts the VAD settings give
         public void VAD_settings_decide_where_an_utterance_ends()
         {
             using var client = new Client();
