@@ -152,7 +152,7 @@ namespace Microsoft.CognitiveServices.Speech
     public abstract class Recognizer : IDisposable
     {
         private const int FrameBytes = 320;
-        private const long FrameTicks = 100000;
+        internal const long FrameTicks = 100000;
         private const int PreRollFrames = 20;
         private const double SpeechLevel = 300;
 
@@ -468,7 +468,7 @@ namespace Microsoft.CognitiveServices.Speech
                     if (variant > 0)
                         text = text.Substring(0, variant);
                     // pocketsphinx gives the start and end frame (10 ms each), so a word ends 10 ms after its last frame
-                    words.Add(new Word { Text = text, Start = (long)Math.Round(start * 1e7), End = (long)Math.Round(end * 1e7) + FrameEnd });
+                    words.Add(new Word { Text = text, Start = (long)Math.Round(start * 1e7), End = (long)Math.Round(end * 1e7) + Recognizer.FrameTicks });
                 }
                 return words;
             }
@@ -477,7 +477,5 @@ namespace Microsoft.CognitiveServices.Speech
                 File.Delete(wav);
             }
         }
-
-        private const long FrameEnd = 100000;
     }
 }
